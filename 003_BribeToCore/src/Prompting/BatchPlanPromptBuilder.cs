@@ -29,12 +29,12 @@ public static class BatchPlanPromptBuilder
 
     /// <summary>
     /// Same content for every provider; only the wrapping changes, XML-style tags for OpenAI and
-    /// Markdown headings for GoogleAI.
+    /// Markdown headings for Gemini.
     /// </summary>
     public static string Build(AIProviderType provider) => provider switch
     {
         AIProviderType.OpenAI => "<tarefa>\n" + Rules + "\n</tarefa>\n<saida>\n" + Format + "\n</saida>",
-        AIProviderType.GoogleAI => "# Tarefa\n" + Rules + "\n\n# Saída\n" + Format,
+        AIProviderType.Gemini => "# Tarefa\n" + Rules + "\n\n# Saída\n" + Format,
         _ => Rules + "\n\n" + Format,
     };
 

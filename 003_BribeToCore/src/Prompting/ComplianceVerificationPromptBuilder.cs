@@ -50,7 +50,7 @@ public static class ComplianceVerificationPromptBuilder
     public static string BuildSystem(AIProviderType provider) => provider switch
     {
         AIProviderType.OpenAI => "<tarefa>\n" + Body + "\n</tarefa>",
-        AIProviderType.GoogleAI => "# Tarefa\n" + Body,
+        AIProviderType.Gemini => "# Tarefa\n" + Body,
         _ => Body,
     };
 
@@ -89,7 +89,7 @@ public static class ComplianceVerificationPromptBuilder
     public static string BuildOfflineSystem(AIProviderType provider) => provider switch
     {
         AIProviderType.OpenAI => "<tarefa>\n" + OfflineBody + "\n</tarefa>",
-        AIProviderType.GoogleAI => "# Tarefa\n" + OfflineBody,
+        AIProviderType.Gemini => "# Tarefa\n" + OfflineBody,
         _ => OfflineBody,
     };
 
@@ -123,7 +123,7 @@ public static class ComplianceVerificationPromptBuilder
     public static string BuildRevalidationSystem(AIProviderType provider) => provider switch
     {
         AIProviderType.OpenAI => "<tarefa>\n" + RevalidationBody + "\n</tarefa>",
-        AIProviderType.GoogleAI => "# Tarefa\n" + RevalidationBody,
+        AIProviderType.Gemini => "# Tarefa\n" + RevalidationBody,
         _ => RevalidationBody,
     };
 

@@ -27,7 +27,7 @@ public static class ContextNotesPromptBuilder
         return provider switch
         {
             AIProviderType.OpenAI => "<tarefa>\n" + task + "\n</tarefa>\n<saida>\nResponda APENAS com as notas.\n</saida>",
-            AIProviderType.GoogleAI => "# Tarefa\n" + task + "\n\n# Saída\nResponda APENAS com as notas, em itens curtos.",
+            AIProviderType.Gemini => "# Tarefa\n" + task + "\n\n# Saída\nResponda APENAS com as notas, em itens curtos.",
             _ => task + "\n\nUse apenas o conteúdo fornecido. Responda APENAS com as notas.",
         };
     }
@@ -47,7 +47,7 @@ public static class ContextNotesPromptBuilder
         {
             AIProviderType.OpenAI => $"<tarefa>\n{task}\n</tarefa>\n<notas_atuais>\n{currentNotes}\n</notas_atuais>\n" +
                                      "<saida>\nResponda APENAS com as notas atualizadas.\n</saida>",
-            AIProviderType.GoogleAI => $"# Tarefa\n{task}\n\n# Notas atuais\n{currentNotes}\n\n# Saída\n" +
+            AIProviderType.Gemini => $"# Tarefa\n{task}\n\n# Notas atuais\n{currentNotes}\n\n# Saída\n" +
                                        "Responda APENAS com as notas atualizadas.",
             _ => task + "\n\nNotas atuais:\n" + currentNotes + "\n\nUse apenas o conteúdo fornecido. Responda APENAS com as notas atualizadas.",
         };

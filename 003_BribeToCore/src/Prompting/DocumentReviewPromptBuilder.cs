@@ -60,7 +60,7 @@ public static class DocumentReviewPromptBuilder
         "SEM fontes inventadas (órgão/norma só quando notórios ou verificados).";
 
     /// <summary>
-    /// Monta o prompt de revisão no idioma do pedaço: XML no Claude, Markdown no Codex.
+    /// Monta o prompt de revisão no idioma do pedaço: XML no Claude, Markdown no Gemini.
     /// O checklist é compartilhado; o que muda é a moldura do system prompt.
     /// </summary>
     public static string BuildReviewPrompt(AIProviderType provider) => provider switch
@@ -75,7 +75,7 @@ public static class DocumentReviewPromptBuilder
             "</persona>\n" +
             "<tarefa>\n" + Checklist + "\n</tarefa>\n" +
             "<saida>\n" + Format + "\n</saida>",
-        AIProviderType.Codex =>
+        AIProviderType.Gemini =>
             "# Persona\n" +
             "Você atua como revisor(a) de qualidade técnico(a): confere se o documento gerado segue " +
             "fielmente o modelo e as regras, com rigor e honestidade (aponta só o que realmente está errado). " +
@@ -108,7 +108,7 @@ public static class DocumentReviewPromptBuilder
             "</persona>\n" +
             "<tarefa>\n" + PayloadChecklist + "\n</tarefa>\n" +
             "<saida>\n" + Format + "\n</saida>",
-        AIProviderType.Codex =>
+        AIProviderType.Gemini =>
             "# Persona\n" +
             "Você atua como revisor(a) de qualidade de DADOS: confere se o payload de preenchimento extraiu " +
             "fielmente os dados dos insumos, com rigor e honestidade (aponta só o que realmente está errado). " +
@@ -185,12 +185,12 @@ public static class DocumentReviewPromptBuilder
         var body = LessonsRules + " Mantenha em até " + LessonsMaxWords +
                    " palavras. Responda APENAS com as lições, em itens curtos.";
         // Each provider gets the same body and only the framing changes: XML for Claude, a
-        // Markdown heading for Codex. Any other provider gets the bare body, so adding an enum
+        // Markdown heading for Gemini. Any other provider gets the bare body, so adding an enum
         // value never throws; it silently falls back to the plain text.
         return provider switch
         {
             AIProviderType.Claude => "<tarefa>\n" + body + "\n</tarefa>",
-            AIProviderType.Codex => "# Tarefa\n" + body,
+            AIProviderType.Gemini => "# Tarefa\n" + body,
             _ => body,
         };
     }
@@ -222,7 +222,7 @@ public static class DocumentReviewPromptBuilder
             AIProviderType.Claude =>
                 "<tarefa>\n" + body + "\n</tarefa>\n" +
                 "<licoes_atuais>\n" + currentLessons + "\n</licoes_atuais>",
-            AIProviderType.Codex =>
+            AIProviderType.Gemini =>
                 "# Tarefa\n" + body + "\n\n" +
                 "# Lições atuais\n" + currentLessons,
             _ =>

@@ -61,15 +61,15 @@ public static class PersonalityPromptBuilder
         // clause refers to a section the format has already defined.
         var core = $"Crie a persona de um(a) {specialty} sênior. {SkillFormat(specialty)}{anchorClause}";
 
-        // Only the wrapping differs by provider, with XML-style tags for ChatGpt, Markdown
-        // headings for GithubCopilot and plain text otherwise; the core request stays identical so
+        // Only the wrapping differs by provider, with XML-style tags for OpenAI, Markdown
+        // headings for Gemini and plain text otherwise; the core request stays identical so
         // one persona format serves all of them.
         return provider switch
         {
-            Modelo.ChatGpt =>
+            Modelo.OpenAI =>
                 $"<tarefa>\n{core}\n</tarefa>\n" +
                 $"<regras>\n- Seja específico e prático.\n- Sem preâmbulos.\n</regras>",
-            Modelo.GithubCopilot =>
+            Modelo.Gemini =>
                 $"# Tarefa\n{core}\n\n# Regras\n1. Seja específico e prático.\n2. Não inclua preâmbulos.",
             _ => $"{core} Seja específico, prático e direto.",
         };
@@ -99,8 +99,8 @@ public static class PersonalityPromptBuilder
         // each provider sees the same structure in both prompts.
         return provider switch
         {
-            Modelo.ChatGpt => $"<tarefa>\n{core}\n</tarefa>\n<persona_atual>\n{currentBrief}\n</persona_atual>",
-            Modelo.GithubCopilot => $"# Tarefa\n{core}\n\n# Persona atual\n{currentBrief}",
+            Modelo.OpenAI => $"<tarefa>\n{core}\n</tarefa>\n<persona_atual>\n{currentBrief}\n</persona_atual>",
+            Modelo.Gemini => $"# Tarefa\n{core}\n\n# Persona atual\n{currentBrief}",
             _ => $"{core}\n\nPersona atual:\n{currentBrief}",
         };
     }

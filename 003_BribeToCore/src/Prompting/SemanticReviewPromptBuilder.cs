@@ -89,9 +89,9 @@ Regras desta camada:
         // specialty and taskContext are passed through unchanged, so any argument checks are the
         // ones SystemPromptBuilder.Build performs.
         var baseRules = SystemPromptBuilder.Build(provider, specialty, taskContext);
-        // Only ChatGpt gets the layer wrapped in a tag, matching the XML-style wrapping used for
+        // Only OpenAI gets the layer wrapped in a tag, matching the XML-style wrapping used for
         // that provider elsewhere; other providers get the Markdown headings as written.
-        var review = provider == Modelo.ChatGpt
+        var review = provider == Modelo.OpenAI
             ? $"<revisao_semantica>\n{ReviewLayer}\n</revisao_semantica>"
             : ReviewLayer;
         // The blank line keeps the review heading from running into the last line of the base

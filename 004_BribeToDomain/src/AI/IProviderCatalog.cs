@@ -5,7 +5,7 @@ namespace BribeTo.Domain.AI;
 public interface IProviderCatalog
 {
     /// <summary>
-    /// Returns a snapshot for the given provider type. The return type is not nullable.
+    /// Returns a snapshot for the given provider type, or null when none is known.
     /// </summary>
-    ProviderCapabilitySnapshot TryGetSnapshot(AIProviderType type);
+    ProviderCapabilitySnapshot? TryGetSnapshot(AIProviderType type);
 }

@@ -60,7 +60,7 @@ public interface IDocumentTextExtractor
 public interface IModelDocumentReader
 {
     bool CanRead(string path);
-    DocumentModel Read(string path);
+    DocumentModel? Read(string path);
 
     /// Lê as imagens de referência embutidas no documento-modelo.
     IReadOnlyList<ModelImage> ReadImages(string path);
@@ -93,7 +93,7 @@ public interface IReportWriter
 public interface IBatchDecisionStore
 {
     void Create(BatchQuestion question, DateTimeOffset createdAt);
-    BatchDecisionRecord Get(string decisionId);
+    BatchDecisionRecord? Get(string decisionId);
     /// <summary>
     /// The bool reports whether the answer was recorded, so callers must not assume it was.
     /// </summary>

@@ -83,6 +83,20 @@ public sealed class SecureChannel : IDisposable
         return new SecureChannel(masterKey, localRole);
     }
 
+    public byte[] Seal(ReadOnlySpan<byte> plaintext)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        var envelope = new byte[HeaderSize + plaintext.Length];
+        Magic.CopyTo(envelope, 0);
+        envelope[MagicLen] = _localRole;
+        BinaryPrimitives.WriteInt64BigEndian(envelope.AsSpan(MagicLen + RoleLen, CounterLen), Interlocked.Increment(ref _sendCounter));
+        var nonce = envelope.AsSpan(AadLen, NonceSize);
+        RandomNumberGenerator.Fill(nonce);
+        using var aes = new AesGcm(_key, TagSize);
+        aes.Encrypt(nonce, plaintext, envelope.AsSpan(HeaderSize), envelope.AsSpan(AadLen + NonceSize, TagSize), envelope.AsSpan(0, AadLen));
+        return envelope;
+    }
+
     public byte[] Open(ReadOnlySpan<byte> envelope)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);

@@ -66,9 +66,30 @@ public sealed class AIProviderRegistry
     /// Meant to be created once and passed to the constructor, because the registry turns off its
     /// Timeout and every provider shares its connection pool.
     /// </summary>
-    public static HttpClient CreateSharedHttpClient() => new(new SocketsHttpHandler
+    public static HttpClient CreateSharedHttpClient()
     {
-        // renova as conexões do pool periodicamente
-        PooledConnectionLifetime = TimeSpan.FromMinutes(5),
-    });
+        var sockets = new SocketsHttpHandler
+        {
+            // renova as conexões do pool periodicamente
+            PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+        };
+        // BRIBETO_AI_BASE_URL aponta todas as chamadas dos provedores para outro servidor
+        // (esquema, host e porta trocados; caminho e query mantidos).
+        var baseUrl = Environment.GetEnvironmentVariable("BRIBETO_AI_BASE_URL");
+        return string.IsNullOrWhiteSpace(baseUrl)
+            ? new HttpClient(sockets)
+            : new HttpClient(new RebaseHandler(new Uri(baseUrl)) { InnerHandler = sockets });
+    }
+
+    private sealed class RebaseHandler(Uri baseUri) : DelegatingHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            request.RequestUri = new UriBuilder(request.RequestUri!)
+            {
+                Scheme = baseUri.Scheme, Host = baseUri.Host, Port = baseUri.Port,
+            }.Uri;
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
 }

@@ -20,3 +20,28 @@ internal sealed class TempDir : IDisposable
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
+
+/// <summary>
+/// The stand-in servers (stubs/StandIns) hosted once in the test process on 127.0.0.1, with
+/// BRIBETO_AI_BASE_URL pointed at them as a user of the service would set it.
+/// </summary>
+internal static class StandInHost
+{
+    private static readonly Lazy<string> Started = new(() =>
+    {
+        var app = BribeTo.StandIns.StandInServer.Create([]);
+        app.Urls.Add("http://127.0.0.1:0");
+        app.StartAsync().GetAwaiter().GetResult();
+        var url = app.Urls.First();
+        Environment.SetEnvironmentVariable("BRIBETO_AI_BASE_URL", url);
+        return url;
+    });
+
+    public static string Url => Started.Value;
+}
+
+internal sealed class ListLogger : BribeTo.Domain.Abstractions.IAppLogger
+{
+    public List<BribeTo.Domain.Logging.LogEntry> Entries { get; } = [];
+    public void Log(BribeTo.Domain.Logging.LogEntry entry) { lock (Entries) Entries.Add(entry); }
+}

@@ -267,7 +267,7 @@ public sealed class ClaudeProvider : HttpAIProviderBase
             {
                 usage = new TokenUsage(
                     inputTokens, outputTokens, inputTokens + outputTokens,
-                    cacheRead, cacheWrite, ThinkingTokens: 0);
+                    cacheRead, cacheWrite, ReasoningTokens: 0);
             }
         }
 

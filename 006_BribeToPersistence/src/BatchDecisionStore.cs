@@ -124,7 +124,7 @@ public sealed class BatchDecisionStore : IBatchDecisionStore
             Message: r.GetString(5),
             Options: opts,
             Status: Enum.Parse<BatchDecisionStatus>(r.GetString(7)),
-            AnswerOption: r.IsDBNull(8) ? null : r.GetString(8),
+            AnswerOptionId: r.IsDBNull(8) ? null : r.GetString(8),
             AnsweredBy: r.IsDBNull(9) ? null : r.GetString(9),
             CreatedAt: ParseDate(r.GetString(10)),
             AnsweredAt: r.IsDBNull(11) ? null : ParseDate(r.GetString(11)));

@@ -1,4 +1,5 @@
 using System;
+using BribeTo.Domain;
 using BribeTo.Domain.Abstractions;
 using BribeTo.Domain.Entities;
 

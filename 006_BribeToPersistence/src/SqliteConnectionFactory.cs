@@ -6,7 +6,7 @@ namespace BribeTo.Persistence;
 /// Cria conexões SQLite com pragmas de performance e, se houver chave, cifra SQLCipher (AES-256).
 /// </summary>
 /// <remarks>
-/// SQLCipher: a cifra precisa estar apta (bundle <c>SQLitePCLRaw.bundle_e_sqlcipher</c>),
+/// SQLCipher: a cifra precisa estar apta (bundle <c>SQLite3MC.PCLRaw.bundle</c>),
 /// senão o pragma <c>key</c> retorna sucesso silencioso e o banco fica em claro.
 /// </remarks>
 public sealed class SqliteConnectionFactory

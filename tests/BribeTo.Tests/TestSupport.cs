@@ -45,3 +45,24 @@ internal sealed class ListLogger : BribeTo.Domain.Abstractions.IAppLogger
     public List<BribeTo.Domain.Logging.LogEntry> Entries { get; } = [];
     public void Log(BribeTo.Domain.Logging.LogEntry entry) { lock (Entries) Entries.Add(entry); }
 }
+
+/// <summary>An encrypted database made by the program's Migrator in a temporary folder.</summary>
+internal sealed class TestDb : IDisposable
+{
+    private readonly TempDir _dir = new();
+    public byte[] Key { get; } = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+    public string Path => _dir.Combine("bribeto.db");
+    public BribeTo.Persistence.SqliteConnectionFactory Factory { get; }
+
+    public TestDb()
+    {
+        Factory = new BribeTo.Persistence.SqliteConnectionFactory(Path, Key);
+        new BribeTo.Persistence.Migrator(Factory).Run();
+    }
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _dir.Dispose();
+    }
+}

@@ -6,6 +6,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using BribeTo.Domain.Abstractions;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
 using A = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using PIC = DocumentFormat.OpenXml.Drawing.Pictures;
@@ -47,6 +48,50 @@ public sealed class PdfDocxTemplateConverter : IPdfTemplateConverter
     }
 
     private sealed record PlacedImage(byte[] Data, bool IsPng, double WidthPt, double HeightPt, double Top);
+
+    public bool TryConvert(string pdfPath, string outputDocxPath)
+    {
+        try
+        {
+            using var pdf = PdfDocument.Open(pdfPath);
+            using var docx = WordprocessingDocument.Create(outputDocxPath, WordprocessingDocumentType.Document);
+            var main = docx.AddMainDocumentPart();
+            var body = new Body();
+            main.Document = new Document(body);
+            var headerLines = new List<TextLine>();
+            uint drawingId = 1;
+            Page? first = null;
+            foreach (var page in pdf.GetPages())
+            {
+                if (IsScannedPage(page)) continue;
+                // O cabeçalho se repete em toda página: só o da primeira vira o header do DOCX.
+                foreach (var item in ReadingOrder(page, first is null ? headerLines : null))
+                {
+                    var previous = body.LastChild;
+                    if (item is TextLine line) AppendLine(body, line);
+                    else AppendImageBand(main, body, (List<PlacedImage>)item, ref drawingId);
+                    if (previous is Table && body.LastChild is Table) body.InsertAfter(TableSeparator(), previous);
+                }
+                first ??= page;
+            }
+            if (first is null) throw new InvalidOperationException("PDF sem páginas de texto.");
+
+            var section = new SectionProperties(new DocumentFormat.OpenXml.Wordprocessing.PageSize
+            {
+                Width = (UInt32Value)(uint)(first.Width * 20), Height = (UInt32Value)(uint)(first.Height * 20),
+            });
+            if (headerLines.Count > 0)
+                section.PrependChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = BuildHeaderPart(main, headerLines) });
+            body.AppendChild(section);
+            main.Document.Save();
+            return true;
+        }
+        catch (Exception)
+        {
+            try { File.Delete(outputDocxPath); } catch (IOException) { }
+            return false;
+        }
+    }
 
     // ------------------------------ Classificação ------------------------------
 

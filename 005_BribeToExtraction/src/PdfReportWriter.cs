@@ -1,9 +1,11 @@
 using BribeTo.Domain.Abstractions;
 using BribeTo.Domain.Documents;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace BribeTo.Extraction;
 
@@ -15,10 +17,10 @@ public sealed class PdfReportWriter : IReportWriter
     private const double MaxWidthCm = 14.0;
 
     /// <summary>
-    /// Runs once before any instance is used, so font resolution under Windows is configured before
-    /// the first document renders.
+    /// Runs once before any instance is used, so images are loaded through ImageSharp before the
+    /// first document renders.
     /// </summary>
-    static PdfReportWriter() => GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+    static PdfReportWriter() => ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
 
     public string Extension => ".pdf";
 
@@ -34,7 +36,7 @@ public sealed class PdfReportWriter : IReportWriter
         if (!String.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
 
-        MigraDoc.DocumentObjectModel.Document document = new();
+        MigraDocCore.DocumentObjectModel.Document document = new();
         Section section = document.AddSection();
 
         // A null result means the content is not a structured document; in that case the document
@@ -89,7 +91,7 @@ public sealed class PdfReportWriter : IReportWriter
     }
 
     /// <summary>Defaults applied at the document level; absent ones keep MigraDoc's defaults.</summary>
-    private static void ApplyDefaults(MigraDoc.DocumentObjectModel.Document document, DocDefaults? defaults)
+    private static void ApplyDefaults(MigraDocCore.DocumentObjectModel.Document document, DocDefaults? defaults)
     {
         if (defaults is null) return;
         // Missing style or missing individual values leave MigraDoc's built-in Normal style
@@ -199,7 +201,7 @@ public sealed class PdfReportWriter : IReportWriter
             // Headings are always bold, whatever the run says.
             ft.Bold = r.Bold || heading;
             ft.Italic = r.Italic;
-            if (r.Underline) ft.Underline = MigraDoc.DocumentObjectModel.Underline.Single;
+            if (r.Underline) ft.Underline = MigraDocCore.DocumentObjectModel.Underline.Single;
             if (r.Font is not null) ft.Font.Name = r.Font;
             // An explicit run size wins over the heading size.
             if (r.SizePt is { } sz) ft.Size = Unit.FromPoint(sz);
@@ -214,14 +216,14 @@ public sealed class PdfReportWriter : IReportWriter
         // Ragged rows are padded with empty cells up to the widest row.
         int cols = rows.Count > 0 ? rows.Max(r => r.Count) : 0;
         if (cols == 0) return;
-        MigraDoc.DocumentObjectModel.Tables.Table table = section.AddTable();
+        MigraDocCore.DocumentObjectModel.Tables.Table table = section.AddTable();
         table.Borders.Width = Unit.FromPoint(0.5);
         // Columns share the 14 cm cap equally, e.g. four columns are 3.5 cm each.
         double w = MaxWidthCm / cols;
         for (int c = 0; c < cols; c++) table.AddColumn(Unit.FromCentimeter(w));
         foreach (IReadOnlyList<string> row in rows)
         {
-            MigraDoc.DocumentObjectModel.Tables.Row r = table.AddRow();
+            MigraDocCore.DocumentObjectModel.Tables.Row r = table.AddRow();
             for (int c = 0; c < cols; c++)
                 r.Cells[c].AddParagraph(c < row.Count ? row[c] ?? "" : "");
         }
@@ -258,7 +260,7 @@ public sealed class PdfReportWriter : IReportWriter
     private static void AddImage(Section section, string path)
     {
         if (!File.Exists(path)) return;
-        Image image = section.AddImage(path);
+        Image image = section.AddImage(ImageSource.FromFile(path));
         image.LockAspectRatio = true;
 
         // Cap natural (96-dpi) size at MaxWidthCm, but never upscale a small image.

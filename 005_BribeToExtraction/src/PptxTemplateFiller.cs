@@ -93,6 +93,18 @@ public sealed class PptxTemplateFiller
                 var presentation = doc.PresentationPart
                     ?? throw new InvalidOperationException("Apresentação sem PresentationPart.");
 
+                // Resolve todos os alvos ANTES de mexer: clonar ou remover slides de um grupo muda os
+                // índices dos slides seguintes.
+                var slides = PptxStructureIndexer.OrderedSlides(presentation);
+                var rowTargets = schema.Groups.Where(g => KindOf(g.AnchorStart) == GroupKind.Row)
+                    .Select(g => (Group: g, First: ResolveElement(slides, g.AnchorStart) as A.TableRow, Last: ResolveElement(slides, g.AnchorEnd) as A.TableRow))
+                    .ToList();
+                // A field anchor that does not resolve aborts the whole fill. Validate reports the
+                // same condition without throwing.
+                var fieldTargets = schema.Fields.Select(f => (Field: f, Scope: ResolveElement(slides, f.Anchor)
+                    ?? throw new InvalidOperationException($"Âncora '{f.Anchor}' não resolve."))).ToList();
+                var slotTargets = schema.Slots.Select(s => (Slot: s, Picture: ResolveElement(slides, s.Anchor) as P.Picture)).ToList();
+
                 // 1) Grupos em slides repetem os slides âncora.
                 foreach (var group in schema.Groups.Where(g => KindOf(g.AnchorStart) == GroupKind.Slide))
                 {
@@ -103,22 +115,17 @@ public sealed class PptxTemplateFiller
                 }
 
                 // 2) Grupos em linha de tabela repetem a linha dentro do slide.
-                var slides = PptxStructureIndexer.OrderedSlides(presentation);
-                foreach (var group in schema.Groups.Where(g => KindOf(g.AnchorStart) == GroupKind.Row))
+                foreach (var (group, first, last) in rowTargets)
                 {
                     var items = payload.Collections.TryGetValue(group.Collection, out var it) ? it : Array.Empty<FillItem>();
-                    FillRowGroup(slides, group, items);
+                    FillRowGroup(first, last, group, items);
                 }
 
                 // 3) Campos nomeados; em-branco (ou sem dado) → marcador de lacuna.
                 var blankFields = new HashSet<string>(payload.Blanks, StringComparer.OrdinalIgnoreCase);
                 var pendentes = new List<string>();
-                foreach (var field in schema.Fields)
+                foreach (var (field, scope) in fieldTargets)
                 {
-                    // A field anchor that does not resolve aborts the whole fill. Validate reports
-                    // the same condition without throwing.
-                    var scope = ResolveElement(slides, field.Anchor)
-                        ?? throw new InvalidOperationException($"Âncora '{field.Anchor}' não resolve.");
                     var value = payload.Fields.TryGetValue(field.Name, out var v) ? v : null;
                     // A field counts as pending if it is listed in Blanks (case-insensitive) or
                     // its value is missing or whitespace. Both cases get the marker and appear in
@@ -132,10 +139,10 @@ public sealed class PptxTemplateFiller
                 }
 
                 // 4) Vagas: troca a imagem do placeholder; sem foto disponível, remove o placeholder.
-                foreach (var slot in schema.Slots)
+                foreach (var (slot, target) in slotTargets)
                 {
                     // A slot whose anchor is not a picture is skipped silently.
-                    if (ResolveElement(slides, slot.Anchor) is not P.Picture picture) continue;
+                    if (target is not P.Picture picture) continue;
                     var slide = SlideOf(slides, slot.Anchor);
                     if (payload.Photos.TryGetValue(slot.Name, out var photoId)
                         && imagePathsByName.TryGetValue(photoId, out var imagePath))
@@ -293,10 +300,8 @@ public sealed class PptxTemplateFiller
         return pp.Presentation!.SlideIdList?.Elements<P.SlideId>().FirstOrDefault(x => x.RelationshipId?.Value == rel);
     }
 
-    private static void FillRowGroup(IReadOnlyList<SlidePart> slides, FillGroup group, IReadOnlyList<FillItem> items)
+    private static void FillRowGroup(A.TableRow? first, A.TableRow? last, FillGroup group, IReadOnlyList<FillItem> items)
     {
-        var first = ResolveElement(slides, group.AnchorStart) as A.TableRow;
-        var last = ResolveElement(slides, group.AnchorEnd) as A.TableRow;
         // Both anchors must be rows of the same table. Otherwise the group is left untouched.
         if (first is null || last is null || first.Parent != last.Parent) return;
 

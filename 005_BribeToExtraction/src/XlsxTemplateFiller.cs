@@ -119,6 +119,10 @@ public sealed class XlsxTemplateFiller
             {
                 var sheets = SheetParts(doc).ToArray();
                 var sst = doc.WorkbookPart?.SharedStringTablePart?.SharedStringTable;
+                // Field cells are resolved before any group shifts rows, so an anchor below a
+                // repeated group still names the cell the outline showed.
+                var fieldCells = schema.Fields.Select(f => ResolveCell(sheets, f.Anchor)
+                    ?? throw new InvalidOperationException($"Âncora '{f.Anchor}' não resolve.")).ToList();
                 // Groups are filled from the lowest start row upward. Each group shifts only the
                 // rows below its own block, so the row anchors of groups higher up stay valid. The
                 // sort key is the row number alone, not the sheet index. An anchor that fails to
@@ -138,10 +142,8 @@ public sealed class XlsxTemplateFiller
                 var blanks = new HashSet<string>(payload.Blanks, StringComparer.OrdinalIgnoreCase);
                 var pendentes = new List<string>();
                 var anchorRow0 = 0;
-                foreach (var f in schema.Fields)
+                foreach (var (f, cell) in schema.Fields.Zip(fieldCells))
                 {
-                    var cell = ResolveCell(sheets, f.Anchor)
-                        ?? throw new InvalidOperationException($"Âncora '{f.Anchor}' não resolve.");
                     var value = payload.Fields.TryGetValue(f.Name, out var v) ? v : null;
                     if (blanks.Contains(f.Name) || string.IsNullOrWhiteSpace(value))
                     {

@@ -16,7 +16,7 @@ namespace BribeTo.Domain.Entities
         public bool Enabled { get; set; }
 
         /// <summary>
-        /// The provider API key, protected as a DPAPI current-user string
+        /// The provider API key, protected as a DPAPI local-machine string
         /// (<c>DpapiSecretProtector</c>). This property round-trips the
         /// CIPHERTEXT stored in <c>AppSettings.json</c>; it is NEVER the plaintext.
         /// </summary>

@@ -14,7 +14,7 @@ public sealed class LocalBatchDecisionPrompter : IBatchDecisionPrompter
     private readonly IBatchDecisionStore _store;
     private readonly IClock _clock;
     private readonly string _deviceLabel;
-    private readonly Func<BatchQuestion, CancellationToken, Task<string>> _showPopup;
+    private readonly Func<BatchQuestion, CancellationToken, Task<string?>> _showPopup;
 
     /// <param name="showPopup">Abre o popup de decisão (marshalea para a UI) e devolve a
     /// opção escolhida, ou <c>null</c> se dispensado.</param>
@@ -22,7 +22,7 @@ public sealed class LocalBatchDecisionPrompter : IBatchDecisionPrompter
         IBatchDecisionStore store,
         IClock clock,
         string deviceLabel,
-        Func<BatchQuestion, CancellationToken, Task<string>> showPopup)
+        Func<BatchQuestion, CancellationToken, Task<string?>> showPopup)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
         _clock = clock ?? throw new ArgumentNullException(nameof(clock));
@@ -31,7 +31,7 @@ public sealed class LocalBatchDecisionPrompter : IBatchDecisionPrompter
         _showPopup = showPopup ?? throw new ArgumentNullException(nameof(showPopup));
     }
 
-    public async Task<string> AskAsync(BatchQuestion question, CancellationToken cancellationToken)
+    public async Task<string?> AskAsync(BatchQuestion question, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(question);
 

@@ -54,7 +54,7 @@ public sealed partial class RegistrosViewModel : ObservableObject
             Level: ParseLevel(SelectedLevel),
             FromDate: FromDate is { } from ? DateOnly.FromDateTime(from.LocalDateTime) : null,
             ToDate: ToDate is { } to ? DateOnly.FromDateTime(to.LocalDateTime) : null,
-            SearchText: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText,
+            Search: string.IsNullOrWhiteSpace(SearchText) ? null : SearchText,
             Limit: DefaultLimit);
 
         // The list is replaced, not merged, so at most DefaultLimit rows show.

@@ -56,7 +56,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         }
         // Only the hash is persisted under the key; the plain password is cleared right after so
         // it does not linger in the bound property.
-        _store.Set(PasswordHashKey, _hasher.Hash(NewPassword));
+        _store.Set(PasswordHashKey, _hasher.Hash(NewPassword.Trim()));
         NewPassword = string.Empty;
         Saved = true;
     }

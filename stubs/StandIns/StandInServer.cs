@@ -10,6 +10,14 @@ public static class StandInServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         AiApis.Map(app);
+        // The update manifest: version.json and its detached signature, from the --manifest folder.
+        if (app.Configuration["manifest"] is { Length: > 0 } manifest)
+        {
+            foreach (var file in new[] { "version.json", "version.json.sig" })
+                app.MapGet("/" + file, () => File.Exists(Path.Combine(manifest, file))
+                    ? Results.File(Path.GetFullPath(Path.Combine(manifest, file)), "application/octet-stream")
+                    : Results.NotFound());
+        }
         return app;
     }
 }

@@ -27,9 +27,12 @@ internal sealed class TempDir : IDisposable
 /// </summary>
 internal static class StandInHost
 {
+    /// <summary>The folder the stand-in serves version.json and its signature from.</summary>
+    public static string ManifestFolder { get; } = Directory.CreateTempSubdirectory("bribeto-manifest-").FullName;
+
     private static readonly Lazy<string> Started = new(() =>
     {
-        var app = BribeTo.StandIns.StandInServer.Create([]);
+        var app = BribeTo.StandIns.StandInServer.Create(["--manifest", ManifestFolder]);
         app.Urls.Add("http://127.0.0.1:0");
         app.StartAsync().GetAwaiter().GetResult();
         var url = app.Urls.First();

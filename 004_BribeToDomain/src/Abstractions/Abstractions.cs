@@ -103,7 +103,7 @@ public interface IBatchDecisionStore
 
 public interface IBatchDecisionPrompter
 {
-    Task<string> AskAsync(BatchQuestion question, CancellationToken cancellationToken);
+    Task<string?> AskAsync(BatchQuestion question, CancellationToken cancellationToken);
 }
 
 public interface IJobTracker

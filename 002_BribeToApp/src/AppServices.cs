@@ -148,10 +148,10 @@ internal static class AppServices
             sp.GetRequiredService<IAppLogger>(),
             sp.GetRequiredService<IModelDocumentReader>(),
             null,
-            complianceVerifier: sp.GetRequiredService<ComplianceVerificationService>(),
-            fillSchemaStore: sp.GetRequiredService<IFillSchemaStore>(),
+            compliance: sp.GetRequiredService<ComplianceVerificationService>(),
+            fillSchemas: sp.GetRequiredService<IFillSchemaStore>(),
             fillEngine: sp.GetRequiredService<ITemplateFillEngine>(),
-            pdfConverter: sp.GetRequiredService<IPdfTemplateConverter>()));
+            pdfTemplateConverter: sp.GetRequiredService<IPdfTemplateConverter>()));
         services.AddSingleton<IReportWriter>(_ => new DocxReportWriter());
         services.AddSingleton(_ => new PdfReportWriter());
         services.AddSingleton(_ => new XlsxReportWriter());
@@ -164,7 +164,7 @@ internal static class AppServices
                           .Get("syncfusion_license_key")))));
 
         services.AddSingleton<IJobTracker>(sp => new JobStoreJobTracker(sp.GetRequiredService<JobStore>(), sp.GetRequiredService<IClock>()));
-        services.AddSingleton<IReportContextProvider>(sp => new AppReportContextProvider(
+        services.AddSingleton<IReportContextProvider>(sp => new ScheduleReportContextProvider(
             sp.GetRequiredService<AIProviderConfigStore>(),
             sp.GetRequiredService<ISecretProtector>(),
             sp.GetRequiredService<AIProviderRegistry>()));

@@ -2,12 +2,15 @@ using System;
 using BribeTo.AI;
 using BribeTo.Domain.Entities;
 using BribeTo.Persistence;
-using BribeTo.Pipeline;
 using BribeTo.Security.Abstractions;
 
-namespace BribeTo.App;
+namespace BribeTo.Pipeline;
 
-internal sealed class AppReportContextProvider : IReportContextProvider
+/// <summary>
+/// Resolve o contexto de uma execução: as três pastas do agendamento e o primeiro provedor dele
+/// habilitado, com modelo e chave que abre. Usado pelo serviço e pelo app.
+/// </summary>
+public sealed class ScheduleReportContextProvider : IReportContextProvider
 {
   private const string DefaultSpecialty = "engenheiro(a) civil";
 
@@ -17,7 +20,7 @@ internal sealed class AppReportContextProvider : IReportContextProvider
 
   private readonly AIProviderRegistry _registry;
 
-  public AppReportContextProvider(AIProviderConfigStore providers, ISecretProtector protector, AIProviderRegistry registry)
+  public ScheduleReportContextProvider(AIProviderConfigStore providers, ISecretProtector protector, AIProviderRegistry registry)
   {
     _providers = providers;
     _protector = protector;

@@ -19,7 +19,7 @@ public sealed record ReportUnit(string Name, string Folder, string Text, IReadOn
 /// O que a composição produziu: os arquivos já preenchidos em Entrega (caminho do modelo) ou o
 /// conteúdo redigido pela IA, a gravar com o escritor da extensão do modelo.
 /// </summary>
-public sealed record ComposedReport(IReadOnlyList<string> Files, string? Content, string TemplateExtension, bool FromPdfTemplate);
+public sealed record ComposedReport(IReadOnlyList<string> Files, string? Content, string TemplateExtension, bool FromPdfTemplate, string? Template);
 
 /// <summary>
 /// Compõe um documento por unidade: catálogo dos modelos, escolha do modelo, conversão de modelo
@@ -120,11 +120,11 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         if (fillable is not null && _fillEngine?.CanFill(fillable) == true)
         {
             var files = await FillAsync(context, unit, fillable, stable, catalog, progress, cancellationToken).ConfigureAwait(false);
-            return new ComposedReport(files, null, extension, fromPdf);
+            return new ComposedReport(files, null, extension, fromPdf, template);
         }
 
         var content = await WriteFreeAsync(context, unit, template, stable, progress, cancellationToken).ConfigureAwait(false);
-        return new ComposedReport([], content, extension, fromPdf);
+        return new ComposedReport([], content, extension, fromPdf, template);
     }
 
     // ------------------------------------------------------------------ modelo e contexto
@@ -223,8 +223,11 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
                 DocumentReviewPromptBuilder.BuildPayloadReviewPrompt(type),
                 $"# ESQUEMA\n{schemaJson}\n\n# PAYLOAD\n{payloadJson}\n\n# INSUMOS\n{DataStart}\n{unit.Text}\n{DataEnd}", images, "revisao"), ct).ConfigureAwait(false));
             if (!review.Approved)
+            {
+                await LearnLessonsAsync(context, review.Problems, ct).ConfigureAwait(false);
                 payloadJson = await GenerateAsync(context, Request(context, system,
                     $"{user}\n\n# PROBLEMAS APONTADOS NA REVISÃO\n{review.Problems}", images, "preenchimento", cache: true), ct).ConfigureAwait(false);
+            }
         }
         var payload = ParseJson<FillPayload>(payloadJson)
             ?? throw new DocumentGenerationException("O modelo não devolveu os dados do preenchimento em JSON válido. Nada foi gravado.");
@@ -288,39 +291,52 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
             var review = DocumentReviewPromptBuilder.Parse(await GenerateAsync(context, Request(context,
                 DocumentReviewPromptBuilder.BuildReviewPrompt(type), $"# MODELO BASE\n{model}\n\n# DOCUMENTO GERADO\n{text}", purpose: "revisao"), ct).ConfigureAwait(false));
             if (!review.Approved)
+            {
+                await LearnLessonsAsync(context, review.Problems, ct).ConfigureAwait(false);
                 text = await GenerateAsync(context, Request(context, system,
                     $"{user}\n\n# PROBLEMAS APONTADOS NA REVISÃO\n{review.Problems}", images, "redacao", cache: true), ct).ConfigureAwait(false);
+            }
         }
         return text;
+    }
+
+    // ------------------------------------------------------------------ aprendizado
+
+    private Task LearnLessonsAsync(ReportContext context, string problems, CancellationToken ct) =>
+        _review is null ? Task.CompletedTask : _review.LearnAsync(context, problems, ct);
+
+    /// <summary>
+    /// Depois da entrega: as notas do agente (com o aprendizado ligado) e a segunda verificação de
+    /// conformidade. Uma falha aqui não desfaz a entrega: fica no log.
+    /// </summary>
+    public async Task LearnAfterDeliveryAsync(ReportContext context, ReportUnit unit, ComposedReport composed,
+        IReadOnlyList<string> delivered, CancellationToken ct)
+    {
+        try
+        {
+            var produced = composed.Content ?? (delivered.FirstOrDefault(_extractor.CanExtract) is { } file
+                ? await _extractor.ExtractTextAsync(file, ct).ConfigureAwait(false) : string.Empty);
+            if (context.AgentLearningEnabled)
+                await _contextMemory.UpdateNotesAsync(context, unit.Text, produced, ct).ConfigureAwait(false);
+            if (_compliance is not null)
+                await _compliance.VerifyAsync(context, DocumentTypeKey(composed.Template),
+                    composed.Template is null ? unit.Name : Path.GetFileNameWithoutExtension(composed.Template), ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            _logger.Warning($"O aprendizado depois da entrega de '{unit.Name}' falhou: {ex.Message}", "aprendizado_falhou", context.ScheduleId);
+        }
     }
 
     // ------------------------------------------------------------------ chamadas à IA
 
     internal static GenerationRequest Request(ReportContext context, string system, string user,
-        IReadOnlyList<ImageInput>? images = null, string? purpose = null, bool cache = false, bool webSearch = false)
-    {
-        var p = context.Parameters;
-        var maxTokens = (p.TryGetValue("max_tokens", out var mt) || p.TryGetValue("max_output_tokens", out mt))
-            && int.TryParse(mt, out var parsed) && parsed > 0 ? parsed : 4096;
-        double? temperature = p.TryGetValue("temperature", out var t)
-            && double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var temp) ? temp : null;
-        return new GenerationRequest(context.Model, system, user, maxTokens, temperature, p,
-            CacheSystemPrompt: cache, CacheKey: cache ? $"{purpose}:{context.ScheduleId}" : null,
-            Images: images, Purpose: purpose, WebSearch: webSearch);
-    }
+        IReadOnlyList<ImageInput>? images = null, string? purpose = null, bool cache = false, bool webSearch = false) =>
+        Generation.Request(context.Model, context.Parameters, system, user, images, purpose,
+            cache ? $"{purpose}:{context.ScheduleId}" : null, webSearch);
 
-    /// <summary>O texto da resposta; resposta cortada no limite de tokens ou vazia não vira documento.</summary>
-    internal async Task<string> GenerateAsync(ReportContext context, GenerationRequest request, CancellationToken ct)
-    {
-        var result = await context.Provider.GenerateAsync(context.ApiKey, request, ct).ConfigureAwait(false);
-        if (result.Truncated)
-        {
-            _logger.Error($"Geração truncada no limite de tokens ({request.Purpose}).", "geracao_truncada", context.ScheduleId);
-            throw DocumentGenerationException.Truncated();
-        }
-        if (string.IsNullOrWhiteSpace(result.Text)) throw DocumentGenerationException.Empty();
-        return result.Text;
-    }
+    private async Task<string> GenerateAsync(ReportContext context, GenerationRequest request, CancellationToken ct) =>
+        (await Generation.RunAsync(context.Provider, context.ApiKey, request, _logger, context.ScheduleId, ct).ConfigureAwait(false)).Text;
 
     // ------------------------------------------------------------------ utilidades
 

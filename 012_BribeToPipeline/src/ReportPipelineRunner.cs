@@ -116,6 +116,8 @@ public sealed class ReportPipelineRunner : IReportJobRunner
             _tracker.Update(jobId, "Entregando", 90);
             var delivered = Deliver(context, unit, composed);
             MoveToProcessed(context.DraftsPath, folder);
+            _tracker.Update(jobId, "Aprendendo com o documento", 95);
+            await _composer.LearnAfterDeliveryAsync(context, unit, composed, delivered, ct).ConfigureAwait(false);
             _tracker.Complete(jobId);
             _logger.Info($"Agente '{schedule.Name}': '{unit.Name}' entregue em {string.Join(", ", delivered.Select(Path.GetFileName))}.", "documento_entregue", schedule.Id);
         }

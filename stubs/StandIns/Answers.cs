@@ -9,6 +9,7 @@
 //   batch plan   → "porPessoa" with the people of a "lista:" line, else "unico"; ambiguous when the
 //                  inputs say "ambíguo";
 //   free writing → a document model (JSON) made of the data block's lines;
+//   compliance revalidation → "SEM MUDANÇAS" (with no web here, no change can be sourced);
 //   anything else → the question asked and the first lines of the user content.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -44,6 +45,7 @@ internal static partial class Answers
             ? $"VEREDITO: REPROVADO\n- Há campos com o marcador {Blank} sem dado."
             : "VEREDITO: APROVADO";
         if (s.Contains("PLANEJADOR de lote")) return Plan(ask.User);
+        if (s.Contains("Você REVALIDA")) return "SEM MUDANÇAS";
         if (s.Contains("# Indução de template")) return Induce(Section(ask.User, "# ESBOÇO"));
         if (s.Contains("# Regras-base do preenchimento")) return Payload(ask, s.Contains("# Mala-direta"));
         if (s.Contains("# Formato da resposta")) return Write(ask);

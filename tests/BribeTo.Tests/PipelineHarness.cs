@@ -28,6 +28,8 @@ internal sealed class PipelineHarness : IDisposable
     public IBatchDecisionStore Decisions { get; }
     public ContextMemoryStore Memory { get; }
     public IReportContextProvider Contexts { get; }
+    /// <summary>Every request the runs sent to the provider, in order.</summary>
+    public List<GenerationRequest> Requests { get; } = [];
     public ReportComposer Composer { get; }
     public ReportPipelineRunner Runner { get; }
     public FileScheduleRunLock Locks { get; }
@@ -53,7 +55,7 @@ internal sealed class PipelineHarness : IDisposable
         var registry = new AIProviderRegistry(AIProviderRegistry.CreateSharedHttpClient(), Clock,
             new ResilienceOptions { BaseDelay = TimeSpan.FromMilliseconds(1) }, Logger);
         var extractor = new DocumentTextExtractor();
-        Contexts = new ScheduleReportContextProvider(providers, protector, registry);
+        Contexts = new Recording(new ScheduleReportContextProvider(providers, protector, registry), Requests);
         Composer = new ReportComposer(extractor, new TemplateLearningService(new TemplateLearningStore(factory)),
             new PersonalityLearningService(new PersonalityLearningStore(factory), Clock), new ContextMemoryService(Memory, Clock),
             Clock, Logger,
@@ -105,6 +107,30 @@ internal sealed class PipelineHarness : IDisposable
     public int Calls(string purpose) => Logger.Entries.Count(e => e.Action == purpose);
 
     public Task RunAsync(Schedule schedule) => Runner.RunAsync(schedule, Clock.UtcNow, CancellationToken.None);
+
+    /// <summary>Hands the runner the program's context with its provider recording each request.</summary>
+    private sealed class Recording(IReportContextProvider inner, List<GenerationRequest> requests) : IReportContextProvider, IAIProvider
+    {
+        private IAIProvider _provider = null!;
+
+        public ReportContext? Resolve(Schedule schedule)
+        {
+            var context = inner.Resolve(schedule);
+            if (context is null) return null;
+            _provider = context.Provider;
+            return context with { Provider = this };
+        }
+
+        public AIProviderType Type => _provider.Type;
+        public Task<IReadOnlyList<ModelInfo>> ListModelsAsync(string apiKey, CancellationToken ct = default) => _provider.ListModelsAsync(apiKey, ct);
+        public Domain.AI.ProviderCapabilitySnapshot Capabilities(IReadOnlyList<ModelInfo> models, string? selected = null) => _provider.Capabilities(models, selected);
+
+        public Task<GenerationResult> GenerateAsync(string apiKey, GenerationRequest request, CancellationToken ct = default)
+        {
+            lock (requests) requests.Add(request);
+            return _provider.GenerateAsync(apiKey, request, ct);
+        }
+    }
 
     public void Dispose()
     {

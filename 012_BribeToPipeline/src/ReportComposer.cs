@@ -98,8 +98,26 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         return learned.LearnedJson;
     }
 
+    /// <summary>
+    /// O plano do lote (um documento por pessoa ou um único) para a unidade; null quando o modelo
+    /// escolhido não é preenchível (a mala-direta só existe no preenchimento).
+    /// </summary>
+    public async Task<BatchPlan?> PlanAsync(ReportContext context, ReportUnit unit, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        var template = ChooseTemplate(context.TemplatesPath, unit.Name);
+        var fillable = template is not null && Path.GetExtension(template).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
+            ? ConvertPdfTemplate(template) : template;
+        if (fillable is null || _fillEngine?.CanFill(fillable) != true) return null;
+        var user = $"# DIRETIVA/LISTA\n{DataStart}\n{unit.Text}\n{DataEnd}\n\n# MODELO\n{Path.GetFileName(template)}\n{_fillEngine.Outline(fillable)}";
+        var answer = await GenerateAsync(context, Request(context, BatchPlanPromptBuilder.Build(context.Provider.Type), user, purpose: "plano_lote"),
+            cancellationToken).ConfigureAwait(false);
+        return BatchPlanPromptBuilder.Parse(answer);
+    }
+
+    /// <param name="mailMerge">O plano "um documento por pessoa", quando decidido.</param>
     public async Task<ComposedReport> ComposeAsync(ReportContext context, ReportUnit unit,
-        Action<string, int> progress, CancellationToken cancellationToken)
+        Action<string, int> progress, CancellationToken cancellationToken, BatchPlan? mailMerge = null)
     {
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(unit);
@@ -119,7 +137,7 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
 
         if (fillable is not null && _fillEngine?.CanFill(fillable) == true)
         {
-            var files = await FillAsync(context, unit, fillable, stable, catalog, progress, cancellationToken).ConfigureAwait(false);
+            var files = await FillAsync(context, unit, fillable, stable, catalog, mailMerge, progress, cancellationToken).ConfigureAwait(false);
             return new ComposedReport(files, null, extension, fromPdf, template);
         }
 
@@ -201,7 +219,7 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
     // ------------------------------------------------------------------ caminho de preenchimento
 
     private async Task<IReadOnlyList<string>> FillAsync(ReportContext context, ReportUnit unit, string template,
-        string stable, string catalog, Action<string, int> progress, CancellationToken ct)
+        string stable, string catalog, BatchPlan? mailMerge, Action<string, int> progress, CancellationToken ct)
     {
         var engine = _fillEngine!;
         var type = context.Provider.Type;
@@ -211,7 +229,7 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         var schemaJson = JsonSerializer.Serialize(schema, DocumentModel.JsonOptions);
 
         var semanticReview = context.WorkMode == ScheduleWorkMode.DataUpdateWithReview && engine.SupportsAnnotations(template);
-        var system = FillPromptBuilder.BuildPayloadPrompt(type, context.Specialty, stable, semanticReview);
+        var system = FillPromptBuilder.BuildPayloadPrompt(type, context.Specialty, stable, semanticReview, mailMerge is not null);
         var user = $"# ESQUEMA\n{schemaJson}\n\n# ESBOÇO\n{outline}\n\n# INSUMOS\n{DataStart}\n{unit.Text}\n{DataEnd}";
         var images = Photos(unit);
         progress("Extraindo os dados", 55);
@@ -233,9 +251,35 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
             ?? throw new DocumentGenerationException("O modelo não devolveu os dados do preenchimento em JSON válido. Nada foi gravado.");
 
         progress("Preenchendo o modelo", 80);
-        var output = Path.Combine(context.DeliveryPath, unit.Name + Path.GetExtension(template));
-        engine.Fill(template, output, schema, payload, PhotosByName(unit));
-        return [output];
+        if (mailMerge is null || payload.People.Count == 0)
+        {
+            var output = Path.Combine(context.DeliveryPath, unit.Name + Path.GetExtension(template));
+            engine.Fill(template, output, schema, payload, PhotosByName(unit));
+            return [output];
+        }
+        // Mala-direta: um preenchimento por pessoa, os campos comuns sobrepostos pelos dela.
+        var files = new List<string>();
+        foreach (var person in payload.People)
+        {
+            var fields = new Dictionary<string, string>(payload.Fields, StringComparer.OrdinalIgnoreCase);
+            foreach (var (name, value) in person.Fields ?? new Dictionary<string, string>()) fields[name] = value;
+            var output = Path.Combine(context.DeliveryPath, PersonFileName(mailMerge.FileNamePattern, person, unit.Name, files.Count) + Path.GetExtension(template));
+            engine.Fill(template, output, schema, payload with { Fields = fields, Blanks = payload.Blanks.Where(b => !fields.ContainsKey(b)).ToList() }, PhotosByName(unit));
+            files.Add(output);
+        }
+        return files;
+    }
+
+    /// <summary>O nome do arquivo da pessoa: o padrão do plano com os <c>{{campo}}</c> dela, senão o nome que a IA deu.</summary>
+    private static string PersonFileName(string pattern, FillPerson person, string unitName, int index)
+    {
+        var fields = person.Fields ?? new Dictionary<string, string>();
+        var name = System.Text.RegularExpressions.Regex.Replace(pattern ?? string.Empty, @"\{\{\s*([^}]+?)\s*\}\}",
+            m => fields.FirstOrDefault(f => f.Key.Equals(m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).Value ?? m.Value);
+        if (string.IsNullOrWhiteSpace(name) || name.Contains("{{")) name = person.Filename;
+        if (string.IsNullOrWhiteSpace(name)) name = $"{unitName} {index + 1}";
+        foreach (var c in Path.GetInvalidFileNameChars().Concat(['\\', '/', ':', '*', '?', '"', '<', '>', '|'])) name = name.Replace(c, '_');
+        return name.Trim();
     }
 
     /// <summary>O esquema do modelo: guardado pelo SHA do arquivo, ou induzido (com uma rodada de reparo) e guardado.</summary>

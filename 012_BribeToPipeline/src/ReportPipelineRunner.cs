@@ -1,8 +1,12 @@
+using System.Security.Cryptography;
+using System.Text;
 using Microsoft.Extensions.Logging;
 using BribeTo.AI;
+using BribeTo.Core.Prompting;
 using BribeTo.Core.Scheduling;
 using BribeTo.Domain;
 using BribeTo.Domain.Abstractions;
+using BribeTo.Domain.Decisions;
 using BribeTo.Domain.Entities;
 using BribeTo.Domain.Logging;
 
@@ -108,11 +112,28 @@ public sealed class ReportPipelineRunner : IReportJobRunner
         var unit = await ReadUnitAsync(folder, ct).ConfigureAwait(false);
         if (unit.Text.Length == 0 && unit.Photos.Count == 0) return;
 
-        var jobId = _tracker.Begin(schedule.Id, unit.Name);
+        string? jobId = null;
         try
         {
+            BatchPlan? mailMerge = null;
+            if (_prompter is not null && await _composer.PlanAsync(context, unit, ct).ConfigureAwait(false) is { } plan)
+            {
+                if (plan.Ambiguous)
+                {
+                    var answer = await _prompter.AskAsync(Question(schedule, unit, plan), ct).ConfigureAwait(false);
+                    if (answer is null)
+                    {
+                        _logger.Info($"Agente '{schedule.Name}': '{unit.Name}' aguarda a decisão de gerar um documento por pessoa ou um único.", "decisao_pendente", schedule.Id);
+                        return;
+                    }
+                    plan = answer == PerPersonOption ? plan with { PerPerson = true } : plan;
+                }
+                if (plan.PerPerson) mailMerge = plan;
+            }
+
+            jobId = _tracker.Begin(schedule.Id, unit.Name);
             _tracker.Update(jobId, "Lendo os rascunhos", 10);
-            var composed = await _composer.ComposeAsync(context, unit, (step, percent) => _tracker.Update(jobId, step, percent), ct).ConfigureAwait(false);
+            var composed = await _composer.ComposeAsync(context, unit, (step, percent) => _tracker.Update(jobId, step, percent), ct, mailMerge).ConfigureAwait(false);
             _tracker.Update(jobId, "Entregando", 90);
             var delivered = Deliver(context, unit, composed);
             MoveToProcessed(context.DraftsPath, folder);
@@ -123,26 +144,56 @@ public sealed class ReportPipelineRunner : IReportJobRunner
         }
         catch (DocumentGenerationException ex)
         {
-            _tracker.Fail(jobId, ex.Message);
+            Fail(jobId, schedule, unit, ex.Message);
             _logger.Error($"Agente '{schedule.Name}': '{unit.Name}' não foi gerado.", "geracao_falhou", schedule.Id, ex.Message);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            _tracker.Fail(jobId, "Execução cancelada.");
+            if (jobId is not null) _tracker.Fail(jobId, "Execução cancelada.");
             throw;
         }
         catch (Exception ex) when (IsProviderBlock(ex))
         {
-            _tracker.Fail(jobId, ProviderErrors.Describe(ex));
+            Fail(jobId, schedule, unit, ProviderErrors.Describe(ex));
             _logger.Warning($"Agente '{schedule.Name}': provedor bloqueado; a execução será retomada.", "provedor_bloqueado", schedule.Id, ex.Message);
             throw new ProviderBlockedException(schedule.Name);
         }
         catch (Exception ex)
         {
-            _tracker.Fail(jobId, ProviderErrors.Describe(ex));
+            Fail(jobId, schedule, unit, ProviderErrors.Describe(ex));
             _log.LogError(ex, "Falha ao gerar '{Unit}' do agente '{Name}'.", unit.Name, schedule.Name);
             _logger.Error($"Agente '{schedule.Name}': falha ao gerar '{unit.Name}'.", "geracao_falhou", schedule.Id, ex.ToString());
         }
+    }
+
+    /// <summary>Falha antes do job (no plano do lote) ainda deixa um job falho, para o painel mostrar.</summary>
+    private void Fail(string? jobId, Schedule schedule, ReportUnit unit, string reason) =>
+        _tracker.Fail(jobId ?? _tracker.Begin(schedule.Id, unit.Name), reason);
+
+    private const string PerPersonOption = "porPessoa";
+
+    /// <summary>
+    /// A pergunta do lote ambíguo, com id e chave estáveis (agendamento, unidade e conteúdo dos
+    /// arquivos), para a próxima execução achar a mesma decisão.
+    /// </summary>
+    private static BatchQuestion Question(Schedule schedule, ReportUnit unit, BatchPlan plan)
+    {
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        hash.AppendData(Encoding.UTF8.GetBytes($"{schedule.Id}|{unit.Name}|"));
+        foreach (var file in Directory.GetFiles(unit.Folder).Where(IsInput).Order(StringComparer.Ordinal))
+        {
+            hash.AppendData(Encoding.UTF8.GetBytes(Path.GetFileName(file)));
+            hash.AppendData(File.ReadAllBytes(file));
+        }
+        var inputKey = Convert.ToHexString(hash.GetHashAndReset())[..32];
+        return new BatchQuestion(
+            DecisionId: "lote-" + inputKey[..16],
+            InputKey: inputKey,
+            ScheduleId: schedule.Id,
+            AgentName: schedule.Name.Replace("-", string.Empty),
+            Title: $"Como gerar '{unit.Name}'?",
+            Message: $"O agente '{schedule.Name}' não tem certeza se gera um documento para cada pessoa da lista ou um único documento ({plan.Reason}).",
+            Options: [new BatchOption(PerPersonOption, "Um documento para cada pessoa"), new BatchOption("unico", "Um único documento")]);
     }
 
     private static bool IsProviderBlock(Exception ex) => ex is CircuitOpenException

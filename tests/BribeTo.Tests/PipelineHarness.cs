@@ -34,7 +34,7 @@ internal sealed class PipelineHarness : IDisposable
     public ReportPipelineRunner Runner { get; }
     public FileScheduleRunLock Locks { get; }
 
-    public PipelineHarness(string apiKey = "sk-teste", IReadOnlyDictionary<string, string>? parameters = null, bool withPrompter = false)
+    public PipelineHarness(string apiKey = "sk-teste", IReadOnlyDictionary<string, string>? parameters = null)
     {
         _ = StandInHost.Url;
         var factory = Db.Factory;
@@ -73,7 +73,7 @@ internal sealed class PipelineHarness : IDisposable
             pdfConverter: new SyncfusionDocxToPdfConverter(SyncfusionLicense.Register(SyncfusionLicense.Resolve(""))),
             runLock: Locks,
             extractor: extractor,
-            prompter: withPrompter ? new DeferringBatchDecisionPrompter(Decisions, Clock) : null);
+            prompter: new DeferringBatchDecisionPrompter(Decisions, Clock));
     }
 
     public string Templates => Dir.Combine("Modelos");

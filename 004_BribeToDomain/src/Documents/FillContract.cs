@@ -52,8 +52,12 @@ public sealed record FillPayload
     public IReadOnlyDictionary<string, string> Photos { get; init; } = new Dictionary<string, string>();
     public IReadOnlyList<string> Blanks { get; init; } = [];
     public IReadOnlyList<FillAnnotation> Annotations { get; init; } = [];
+    /// <summary>Mala-direta: uma entrada por pessoa, com os campos dela e o nome do arquivo.</summary>
+    public IReadOnlyList<FillPerson> People { get; init; } = [];
     public double Confidence { get; init; }
 }
+
+public sealed record FillPerson(string Filename, IReadOnlyDictionary<string, string> Fields);
 
 public sealed record FillItem
 {

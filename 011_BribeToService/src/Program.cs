@@ -162,14 +162,14 @@ internal class Program {
         // five minutes, so DNS changes are picked up. The timeout applies to each request.
         builder.Services.AddSingleton(_ => new RelayClient(
             new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) })
-            { BaseAddress = new Uri("https://relay.example/api/v1/"), Timeout = TimeSpan.FromSeconds(30) }));
+            { BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIBETO_RELAY_URL") is { Length: > 0 } relay ? relay : "https://relay.example/api/v1/"), Timeout = TimeSpan.FromSeconds(30) }));
         builder.Services.AddSingleton<IRemoteDecisionFeed>(sp => new BatchDecisionFeed(
             sp.GetRequiredService<IBatchDecisionStore>(), sp.GetRequiredService<ScheduleStore>()));
         builder.Services.AddSingleton(sp => new RemoteAccessWorker(
             sp.GetRequiredService<RelayClient>(), sp.GetRequiredService<IRemoteServerStateStore>(),
             sp.GetRequiredService<IRemoteDeviceKeyStore>(), sp.GetRequiredService<ServerIdentityProvider>(),
             sp.GetRequiredService<RemoteCommandExecutor>(), sp.GetRequiredService<IConfigPasswordVerifier>(),
-            sp.GetRequiredService<IRemoteDecisionFeed>()));
+            sp.GetRequiredService<IRemoteDecisionFeed>(), sp.GetRequiredService<IKeyValueStore>()));
         builder.Services.AddHostedService<RemoteAccessHostedService>();
 
         // Blocks until the host shuts down. Only then does Main return 0.

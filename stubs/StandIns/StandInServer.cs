@@ -10,6 +10,7 @@ public static class StandInServer
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
         AiApis.Map(app);
+        Relay.Map(app);
         // The update manifest: version.json and its detached signature, from the --manifest folder.
         if (app.Configuration["manifest"] is { Length: > 0 } manifest)
         {

@@ -33,6 +33,11 @@ internal sealed class PipelineHarness : IDisposable
     public ReportComposer Composer { get; }
     public ReportPipelineRunner Runner { get; }
     public FileScheduleRunLock Locks { get; }
+    public AIProviderConfigStore Providers { get; }
+    public AIProviderRegistry Registry { get; }
+    public DpapiSecretProtector Protector { get; } = new();
+    public PersonalityLearningService Personality { get; }
+    public ContextMemoryService ContextMemory { get; }
 
     public PipelineHarness(string apiKey = "sk-teste", IReadOnlyDictionary<string, string>? parameters = null)
     {
@@ -42,8 +47,8 @@ internal sealed class PipelineHarness : IDisposable
         Jobs = new JobStore(factory);
         Memory = new ContextMemoryStore(factory);
         Decisions = new BatchDecisionStore(factory);
-        var providers = new AIProviderConfigStore(factory);
-        var protector = new DpapiSecretProtector();
+        var providers = Providers = new AIProviderConfigStore(factory);
+        var protector = Protector;
         var config = new AIProviderConfig
         {
             Type = AIProviderType.Claude, Enabled = true, SelectedModel = "claude-sonnet-4-6",
@@ -52,12 +57,12 @@ internal sealed class PipelineHarness : IDisposable
         foreach (var (k, v) in parameters ?? new Dictionary<string, string>()) config.Parameters[k] = v;
         providers.Upsert(config);
 
-        var registry = new AIProviderRegistry(AIProviderRegistry.CreateSharedHttpClient(), Clock,
+        var registry = Registry = new AIProviderRegistry(AIProviderRegistry.CreateSharedHttpClient(), Clock,
             new ResilienceOptions { BaseDelay = TimeSpan.FromMilliseconds(1) }, Logger);
         var extractor = new DocumentTextExtractor();
         Contexts = new Recording(new ScheduleReportContextProvider(providers, protector, registry), Requests);
         Composer = new ReportComposer(extractor, new TemplateLearningService(new TemplateLearningStore(factory)),
-            new PersonalityLearningService(new PersonalityLearningStore(factory), Clock), new ContextMemoryService(Memory, Clock),
+            Personality = new PersonalityLearningService(new PersonalityLearningStore(factory), Clock), ContextMemory = new ContextMemoryService(Memory, Clock),
             Clock, Logger,
             model: new DocxModelReader(),
             review: null,

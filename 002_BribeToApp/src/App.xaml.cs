@@ -55,17 +55,17 @@ public partial class App : Application, IXamlMetadataProvider
         switch (activation.Check())
         {
             case ActivationState.Activated:
-                // Services is built only for Activated and FirstRun, so the Locked path runs with
-                // Services still unset.
+                // Services is built only for Activated and NotActivated, so the ForeignMachine path
+                // runs with Services still unset.
                 Services = AppServices.Build();
                 LaunchMain();
                 break;
-            case ActivationState.FirstRun:
+            case ActivationState.NotActivated:
                 Services = AppServices.Build();
                 Window = new UnlockWindow();
                 Window.Activate();
                 break;
-            case ActivationState.Locked:
+            case ActivationState.ForeignMachine:
                 // The lockout path must not touch App.Services, because nothing has built it yet
                 // on this path.
                 ShowLockout(protector);

@@ -18,11 +18,15 @@ using BribeTo.Security.Database;
 using BribeTo.Security.Fingerprint;
 using BribeTo.Security.Passwords;
 using BribeTo.Security.Unlock;
+using BribeTo.Service;
 
 namespace BribeTo.App;
 
 internal static class AppServices
 {
+    /// <summary>A chave pública de desbloqueio compilada no produto (a mesma do serviço).</summary>
+    internal const string UnlockPublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEIczH64k/TFG1LqfzdDde+tq4U7nGUtAELk3Zu3fRUgdJtfAe/wy/l1KcUCXXJcBDyJU7+1hW6BR5eJ3S2BX/SA==";
+
     public static IServiceProvider Build()
     {
         var services = new ServiceCollection();
@@ -90,7 +94,7 @@ internal static class AppServices
             sp.GetRequiredService<IAppLogger>()));
 
         // Segredos compilados (DM-029): nunca lidos do ambiente de runtime.
-        services.AddSingleton(_ => new UnlockCodeVerifier("UNLOCK_PUBLIC_KEY_PLACEHOLDER"));
+        services.AddSingleton(_ => new UnlockCodeVerifier(UnlockPublicKey));
         services.AddSingleton<IMachineComponentsProvider>(_ => new WindowsMachineComponentsProvider());
         services.AddSingleton<IActivationStorage>(_ => new FileActivationStorage());
         // The 2 is passed to ActivationManager as a numeric setting.
@@ -207,7 +211,7 @@ internal static class AppServices
         // needed, because without it Uri resolution would drop the "v1" segment.
         services.AddSingleton(_ => new RelayClient(new System.Net.Http.HttpClient
         {
-            BaseAddress = new Uri("https://vendor.example/api/v1/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("BRIBETO_RELAY_URL") is { Length: > 0 } relay ? relay : "https://relay.example/api/v1/"),
             Timeout = TimeSpan.FromSeconds(30),
         }));
         // The backup receives the secret protector along with every store it copies.

@@ -12,7 +12,7 @@ namespace BribeTo.App.Converters;
 public sealed class ScheduleStatusBrushConverter : IValueConverter
 {
     /// <summary>
-    /// Non-Schedule values and disabled schedules get the secondary text colour. Theme resources
+    /// Non-Schedule values and manual schedules get the secondary text colour. Theme resources
     /// are preferred; the fixed colours are used only when the resource key is missing or is not a
     /// Brush.
     /// </summary>
@@ -22,7 +22,7 @@ public sealed class ScheduleStatusBrushConverter : IValueConverter
             ? AgentStatusView.StateOf(schedule) switch
             {
                 AgentAutomation.Falha => ("SystemFillColorAttentionBrush", Colors.SteelBlue),
-                AgentAutomation.Desativada => ("TextFillColorSecondaryBrush", Colors.Gray),
+                AgentAutomation.Manual => ("TextFillColorSecondaryBrush", Colors.Gray),
                 _ => ("SystemFillColorSuccessBrush", Colors.Green),
             }
             : ("TextFillColorSecondaryBrush", Colors.Gray);

@@ -21,11 +21,6 @@ public sealed class BatchDecisionTests
         return h;
     }
 
-    private static string Text(string path)
-    {
-        using var doc = WordprocessingDocument.Open(path, false);
-        return doc.MainDocumentPart!.Document!.Body!.InnerText;
-    }
 
     [Fact]
     public async Task A_list_delivers_one_document_per_person_named_by_the_pattern()
@@ -35,8 +30,8 @@ public sealed class BatchDecisionTests
 
         await h.RunAsync(agent);
 
-        Assert.Contains("Nome: Ana Souza", Text(Path.Combine(h.Delivery, "Documento — Ana Souza.docx")));
-        var rui = Text(Path.Combine(h.Delivery, "Documento — Rui Lima.docx"));
+        Assert.Contains("Nome: Ana Souza", OfficeFiles.DocxText(Path.Combine(h.Delivery, "Documento — Ana Souza.docx")));
+        var rui = OfficeFiles.DocxText(Path.Combine(h.Delivery, "Documento — Rui Lima.docx"));
         Assert.Contains("Nome: Rui Lima", rui);
         Assert.Contains("Curso: NR 35", rui);
         Assert.Equal(2, Directory.GetFiles(h.Delivery).Length);
@@ -76,6 +71,6 @@ public sealed class BatchDecisionTests
         await h.RunAsync(agent);
 
         Assert.Equal([Path.Combine(h.Delivery, "turma.docx")], Directory.GetFiles(h.Delivery));
-        Assert.Contains("Curso: NR 35", Text(Path.Combine(h.Delivery, "turma.docx")));
+        Assert.Contains("Curso: NR 35", OfficeFiles.DocxText(Path.Combine(h.Delivery, "turma.docx")));
     }
 }

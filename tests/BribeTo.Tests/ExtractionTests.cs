@@ -23,11 +23,6 @@ public sealed class ExtractionTests
         return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
     }
 
-    private static string DocxText(string path)
-    {
-        using var doc = WordprocessingDocument.Open(path, false);
-        return doc.MainDocumentPart!.Document!.Body!.InnerText;
-    }
 
     [Fact]
     public async Task Text_extractor_reads_every_supported_format()
@@ -82,7 +77,7 @@ public sealed class ExtractionTests
         var output = dir.Combine("out.docx");
         engine.Fill(template, output, schema, payload, new Dictionary<string, string> { ["nova.png"] = OfficeFiles.Png(dir.Combine("nova.png"), 80, 60) });
 
-        var text = DocxText(output);
+        var text = OfficeFiles.DocxText(output);
         Assert.Contains("Cliente: Construtora Sol", text);
         Assert.Contains("Data: ____________", text);
         Assert.Contains("TetoTrincado", text);
@@ -160,8 +155,8 @@ public sealed class ExtractionTests
         new XlsxReportWriter().Write(dir.Combine("m.xlsx"), Model, null!);
         new XlsxReportWriter().Write(dir.Combine("t.xlsx"), "Linha um\nLinha dois", null!);
 
-        Assert.Contains("Laudo de Vistoria", DocxText(dir.Combine("m.docx")));
-        Assert.Contains("Linha um", DocxText(dir.Combine("t.docx")));
+        Assert.Contains("Laudo de Vistoria", OfficeFiles.DocxText(dir.Combine("m.docx")));
+        Assert.Contains("Linha um", OfficeFiles.DocxText(dir.Combine("t.docx")));
         using (var doc = WordprocessingDocument.Open(dir.Combine("t.docx"), false)) Assert.Single(doc.MainDocumentPart!.ImageParts);
         Assert.Contains("Vistoria", PdfWords(dir.Combine("m.pdf")));
         Assert.Contains("Recuperado", PdfWords(dir.Combine("j.pdf")));
@@ -178,7 +173,7 @@ public sealed class ExtractionTests
         new PdfReportWriter().Write(dir.Combine("form.pdf"), Model, [OfficeFiles.Png(dir.Combine("foto.png"))]);
         var converter = new PdfDocxTemplateConverter();
         Assert.True(converter.TryConvert(dir.Combine("form.pdf"), dir.Combine("form.docx")));
-        var text = DocxText(dir.Combine("form.docx"));
+        var text = OfficeFiles.DocxText(dir.Combine("form.docx"));
         Assert.Contains("Cliente: ACME LTDA", text);
         Assert.Contains("Data: 01/01/2020", text);
         Assert.False(converter.TryConvert(dir.Combine("nada.pdf"), dir.Combine("nada.docx")));

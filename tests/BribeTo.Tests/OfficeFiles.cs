@@ -11,6 +11,13 @@ namespace BribeTo.Tests;
 /// <summary>Small office files the tests write as templates and drafts.</summary>
 internal static class OfficeFiles
 {
+    /// <summary>The text of a DOCX body.</summary>
+    public static string DocxText(string path)
+    {
+        using var doc = WordprocessingDocument.Open(path, false);
+        return doc.MainDocumentPart!.Document!.Body!.InnerText;
+    }
+
     public static string Png(string path, int width = 40, int height = 30)
     {
         using var image = new Image<Rgba32>(width, height);

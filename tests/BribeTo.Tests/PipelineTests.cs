@@ -18,11 +18,6 @@ public sealed class PipelineTests
         ]}
         """;
 
-    private static string DocxText(string path)
-    {
-        using var doc = WordprocessingDocument.Open(path, false);
-        return doc.MainDocumentPart!.Document!.Body!.InnerText;
-    }
 
     [Fact]
     public async Task Docx_template_is_filled_with_the_drafts_data_and_photo()
@@ -35,7 +30,7 @@ public sealed class PipelineTests
         await h.RunAsync(agent);
 
         var output = Path.Combine(h.Delivery, "casa-azul.docx");
-        var text = DocxText(output);
+        var text = OfficeFiles.DocxText(output);
         Assert.Contains("Obra: Edifício Sol 12", text);
         Assert.Contains("Data: 10/03/2026", text);
         Assert.Contains("Responsável: ____________", text);
@@ -54,7 +49,7 @@ public sealed class PipelineTests
         Assert.Single(TemplatesManifest.Build(h.Templates).Entries);
         h.Unit("casa-verde", "Obra: Casa Verde 3\nData: 11/03/2026");
         await h.RunAsync(agent);
-        Assert.Contains("Casa Verde 3", DocxText(Path.Combine(h.Delivery, "casa-verde.docx")));
+        Assert.Contains("Casa Verde 3", OfficeFiles.DocxText(Path.Combine(h.Delivery, "casa-verde.docx")));
         Assert.Equal(1, h.Calls("catalogo"));
         Assert.Equal(1, h.Calls("inducao"));
     }
@@ -104,7 +99,7 @@ public sealed class PipelineTests
         await h.RunAsync(agent);
 
         var output = Path.Combine(h.Delivery, "relatorio.docx");
-        Assert.Contains("Visita técnica ao canteiro", DocxText(output));
+        Assert.Contains("Visita técnica ao canteiro", OfficeFiles.DocxText(output));
         using var doc = WordprocessingDocument.Open(output, false);
         Assert.Single(doc.MainDocumentPart!.ImageParts);
         Assert.Equal(0, h.Calls("catalogo"));

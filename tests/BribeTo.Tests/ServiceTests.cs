@@ -90,6 +90,60 @@ public sealed class ServiceTests
         Assert.True(Directory.Exists(Path.Combine(h.Drafts, "Processados", "chegou")));
     }
 
+    private sealed class HeldRunner : IReportJobRunner
+    {
+        public readonly TaskCompletionSource Release = new();
+        public int Running;
+        public int MaxRunning;
+
+        public async Task RunAsync(Schedule schedule, DateTimeOffset occurrence, CancellationToken cancellationToken)
+        {
+            var now = Interlocked.Increment(ref Running);
+            lock (this) MaxRunning = Math.Max(MaxRunning, now);
+            await Release.Task;
+            Interlocked.Decrement(ref Running);
+        }
+    }
+
+    [Fact]
+    public async Task Scheduler_runs_one_occurrence_per_agent_within_the_concurrency_limit()
+    {
+        var runner = new HeldRunner();
+        var engine = new SchedulerEngine(runner, 2);
+        var agents = Enumerable.Range(0, 3).Select(i => new Schedule { Name = $"A{i}" }).ToList();
+        var runs = agents.Select(a => engine.RunAsync(a, DateTimeOffset.UnixEpoch, CancellationToken.None)).ToList();
+        await Task.Delay(200);
+        Assert.True(engine.IsRunning(agents[0].Id));
+        await Assert.ThrowsAsync<ScheduleBusyException>(() => engine.RunAsync(agents[0], DateTimeOffset.UnixEpoch, CancellationToken.None));
+        runner.Release.SetResult();
+        await Task.WhenAll(runs);
+        Assert.Equal(2, runner.MaxRunning);
+        Assert.False(engine.IsRunning(agents[0].Id));
+    }
+
+    [Fact]
+    public async Task Remote_trigger_refuses_unknown_local_only_and_unconfigured_agents()
+    {
+        using var h = new PipelineHarness();
+        var trigger = new ScheduleTriggerAdapter(h.Schedules, h.Runner, h.Contexts);
+        var local = h.Agent("Local");
+        var bare = new Schedule { Name = "Sem pastas", RemoteAccessAllowed = true };
+        h.Schedules.Upsert(bare);
+        Assert.Equal(BribeTo.RemoteAccess.RemoteTriggerResult.NotFound, await trigger.TriggerAsync("nenhum", CancellationToken.None));
+        Assert.Equal(BribeTo.RemoteAccess.RemoteTriggerResult.NotAllowed, await trigger.TriggerAsync(local.Id, CancellationToken.None));
+        Assert.Equal(BribeTo.RemoteAccess.RemoteTriggerResult.Error, await trigger.TriggerAsync(bare.Id, CancellationToken.None));
+    }
+
+    [Fact]
+    public void Watcher_ignores_processed_temporary_and_hidden_drafts()
+    {
+        Assert.True(DraftsFolderWatcher.IsRelevantChange("visita/notas.txt"));
+        Assert.False(DraftsFolderWatcher.IsRelevantChange("Processados/visita/notas.txt"));
+        Assert.False(DraftsFolderWatcher.IsRelevantChange("visita/~$laudo.docx"));
+        Assert.False(DraftsFolderWatcher.IsRelevantChange("visita/_rascunho.txt"));
+        Assert.False(DraftsFolderWatcher.IsRelevantChange("visita/laudo.docx.tmp"));
+    }
+
     [Fact]
     public void Parallelism_follows_the_mode()
     {

@@ -9,7 +9,7 @@ public sealed class KeyValueRemoteServerStateStore(IKeyValueStore store) : IRemo
     private const string Key = "remote_server_state";
 
     public RemoteServerState? Load() =>
-        store.Get(Key) is { Length: > 0 } json && !string.IsNullOrWhiteSpace(json)
+        store.Get(Key) is { } json && !string.IsNullOrWhiteSpace(json)
             ? RemoteJson.Deserialize<RemoteServerState>(Encoding.UTF8.GetBytes(json))
             : null;
 

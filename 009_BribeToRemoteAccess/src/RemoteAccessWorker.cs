@@ -130,10 +130,10 @@ public sealed class RemoteAccessWorker
                 : new PairingResult(false, state.Credentials.AccountId, Error: "Pareamento recusado: código ou senha de configuração incorretos.");
             var channel = accepted ? Channel(state, command.FromDeviceId, request.PhonePublicKeyBase64)
                 : SecureChannel.Establish(state.DesktopPrivateKeyBase64, request.PhonePublicKeyBase64, ChannelRole.Desktop);
-            var sealedResult = channel.Seal(Encoding.UTF8.GetBytes(RemoteJson.Serialize(result)));
+            var sealedResult = Seal(channel, result);
             if (!accepted) channel.Dispose();
             if (accepted) await _relay.ApproveDeviceAsync(state.Credentials, command.FromDeviceId, ct).ConfigureAwait(false);
-            await _relay.PostResultAsync(state.Credentials, new PostResultRequest(command.FromDeviceId, Convert.ToBase64String(sealedResult)), ct).ConfigureAwait(false);
+            await _relay.PostResultAsync(state.Credentials, new PostResultRequest(command.FromDeviceId, sealedResult), ct).ConfigureAwait(false);
         }
         if (!accepted) await _relay.RevokeDeviceAsync(state.Credentials, command.FromDeviceId, ct).ConfigureAwait(false);
     }
@@ -153,8 +153,7 @@ public sealed class RemoteAccessWorker
             return;
         }
         var response = await _executor.ExecuteAsync(remote, ct).ConfigureAwait(false);
-        var sealedResponse = channel.Seal(Encoding.UTF8.GetBytes(RemoteJson.Serialize(response)));
-        await _relay.PostResultAsync(state.Credentials, new PostResultRequest(command.FromDeviceId, Convert.ToBase64String(sealedResponse)), ct).ConfigureAwait(false);
+        await _relay.PostResultAsync(state.Credentials, new PostResultRequest(command.FromDeviceId, Seal(channel, response)), ct).ConfigureAwait(false);
     }
 
     /// <summary>As decisões pedidas e respondidas viram eventos selados para cada celular pareado.</summary>
@@ -169,7 +168,7 @@ public sealed class RemoteAccessWorker
         foreach (var (deviceId, phoneKey) in _devices.All())
         {
             var channel = Channel(state, deviceId, phoneKey);
-            var payloads = events.Select(e => Convert.ToBase64String(channel.Seal(Encoding.UTF8.GetBytes(RemoteJson.Serialize(e))))).ToList();
+            var payloads = events.Select(e => Seal(channel, e)).ToList();
             await _relay.PostEventsAsync(state.Credentials, deviceId, new PostEventsRequest(payloads), ct).ConfigureAwait(false);
         }
         foreach (var r in requested) _decisions.MarkRequestedPublished(r.DecisionId);
@@ -185,6 +184,10 @@ public sealed class RemoteAccessWorker
             if (_channels.Remove(device.DeviceId, out var channel)) channel.Dispose();
         }
     }
+
+    /// <summary>O valor em JSON, selado para o celular do canal, em Base64 (o que o relay carrega).</summary>
+    private static string Seal<T>(SecureChannel channel, T value) =>
+        Convert.ToBase64String(channel.Seal(Encoding.UTF8.GetBytes(RemoteJson.Serialize(value))));
 
     private SecureChannel Channel(RemoteServerState state, string deviceId, string phoneKey)
     {

@@ -19,7 +19,13 @@ public sealed record ReportUnit(string Name, string Folder, string Text, IReadOn
 /// O que a composição produziu: os arquivos já preenchidos em Entrega (caminho do modelo) ou o
 /// conteúdo redigido pela IA, a gravar com o escritor da extensão do modelo.
 /// </summary>
-public sealed record ComposedReport(IReadOnlyList<string> Files, string? Content, string TemplateExtension, bool FromPdfTemplate, string? Template);
+public sealed record ComposedReport(IReadOnlyList<string> Files, string? Content, string? Template)
+{
+    /// <summary>A extensão do modelo escolhido; sem modelo, DOCX.</summary>
+    public string TemplateExtension => Template is null ? ".docx" : Path.GetExtension(Template).ToLowerInvariant();
+
+    public bool FromPdfTemplate => TemplateExtension == ".pdf";
+}
 
 /// <summary>
 /// Compõe um documento por unidade: catálogo dos modelos, escolha do modelo, conversão de modelo
@@ -80,10 +86,14 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
     /// O catálogo dos modelos do agente, aprendido pela IA (refeito só quando a pasta muda) e gravado
     /// em <c>_catalogo.&lt;provedor&gt;.md</c> na pasta de modelos. Vazio quando não há modelos.
     /// </summary>
-    public async Task<string> RefreshCatalogAsync(ReportContext context, CancellationToken cancellationToken)
+    public Task<string> RefreshCatalogAsync(ReportContext context, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context);
-        var manifest = TemplatesManifest.Build(context.TemplatesPath);
+        return RefreshCatalogAsync(context, TemplatesManifest.Build(context.TemplatesPath), cancellationToken);
+    }
+
+    private async Task<string> RefreshCatalogAsync(ReportContext context, TemplatesManifest manifest, CancellationToken cancellationToken)
+    {
         if (manifest.Entries.Count == 0) return string.Empty;
         var learned = await _templateLearning.GetOrLearnAsync(
             context.ScheduleId, context.Provider.Type, context.Model, manifest,
@@ -105,11 +115,10 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
     public async Task<BatchPlan?> PlanAsync(ReportContext context, ReportUnit unit, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(context);
-        var template = ChooseTemplate(context.TemplatesPath, unit.Name);
-        var fillable = template is not null && Path.GetExtension(template).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
-            ? ConvertPdfTemplate(template) : template;
+        var entry = ChooseTemplate(TemplatesManifest.Build(context.TemplatesPath), unit.Name);
+        var fillable = Fillable(context, entry);
         if (fillable is null || _fillEngine?.CanFill(fillable) != true) return null;
-        var user = $"# DIRETIVA/LISTA\n{DataStart}\n{unit.Text}\n{DataEnd}\n\n# MODELO\n{Path.GetFileName(template)}\n{_fillEngine.Outline(fillable)}";
+        var user = $"# DIRETIVA/LISTA\n{DataStart}\n{unit.Text}\n{DataEnd}\n\n# MODELO\n{Path.GetFileName(entry!.RelativePath)}\n{_fillEngine.Outline(fillable)}";
         var answer = await GenerateAsync(context, Request(context, BatchPlanPromptBuilder.Build(context.Provider.Type), user, purpose: "plano_lote"),
             cancellationToken).ConfigureAwait(false);
         return BatchPlanPromptBuilder.Parse(answer);
@@ -122,27 +131,23 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         ArgumentNullException.ThrowIfNull(context);
         ArgumentNullException.ThrowIfNull(unit);
         progress("Catalogando os modelos", 15);
-        var catalog = await RefreshCatalogAsync(context, cancellationToken).ConfigureAwait(false);
-        var template = ChooseTemplate(context.TemplatesPath, unit.Name);
-        var extension = template is null ? ".docx" : Path.GetExtension(template).ToLowerInvariant();
-        var fromPdf = extension == ".pdf";
+        var manifest = TemplatesManifest.Build(context.TemplatesPath);
+        var catalog = await RefreshCatalogAsync(context, manifest, cancellationToken).ConfigureAwait(false);
+        var entry = ChooseTemplate(manifest, unit.Name);
+        var template = entry is null ? null : Path.Combine(context.TemplatesPath, entry.RelativePath);
         var stable = StableContext(context, template);
 
-        var fillable = template;
-        if (fromPdf && template is not null)
-        {
+        if (template is not null && Path.GetExtension(template).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             progress("Convertendo o modelo PDF", 25);
-            fillable = ConvertPdfTemplate(template);
-        }
-
+        var fillable = Fillable(context, entry);
         if (fillable is not null && _fillEngine?.CanFill(fillable) == true)
         {
             var files = await FillAsync(context, unit, fillable, stable, catalog, mailMerge, progress, cancellationToken).ConfigureAwait(false);
-            return new ComposedReport(files, null, extension, fromPdf, template);
+            return new ComposedReport(files, null, template);
         }
 
         var content = await WriteFreeAsync(context, unit, template, stable, progress, cancellationToken).ConfigureAwait(false);
-        return new ComposedReport([], content, extension, fromPdf, template);
+        return new ComposedReport([], content, template);
     }
 
     // ------------------------------------------------------------------ modelo e contexto
@@ -151,15 +156,22 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
     /// Um modelo só: ele. Vários: o que tem a primeira pasta ou o nome (sem extensão) igual ao da
     /// unidade; senão o primeiro do manifesto.
     /// </summary>
-    private static string? ChooseTemplate(string templatesPath, string unitName)
+    private static TemplateFileEntry? ChooseTemplate(TemplatesManifest manifest, string unitName)
     {
-        var entries = TemplatesManifest.Build(templatesPath).Entries;
+        var entries = manifest.Entries;
         if (entries.Count == 0) return null;
-        var chosen = entries.Count == 1 ? entries[0] : entries.FirstOrDefault(e =>
+        return entries.Count == 1 ? entries[0] : entries.FirstOrDefault(e =>
             string.Equals(e.RelativePath.Split('/')[0], unitName, StringComparison.OrdinalIgnoreCase)
             || string.Equals(Path.GetFileNameWithoutExtension(e.RelativePath), unitName, StringComparison.OrdinalIgnoreCase))
             ?? entries[0];
-        return Path.Combine(templatesPath, chosen.RelativePath);
+    }
+
+    /// <summary>O arquivo a preencher: o próprio modelo, ou o DOCX convertido de um modelo PDF.</summary>
+    private string? Fillable(ReportContext context, TemplateFileEntry? entry)
+    {
+        if (entry is null) return null;
+        var path = Path.Combine(context.TemplatesPath, entry.RelativePath);
+        return Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? ConvertPdfTemplate(path, entry.Sha256) : path;
     }
 
     /// <summary>O tipo de documento de um modelo, para a chave dos achados de conformidade.</summary>
@@ -205,12 +217,12 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
     }
 
     /// <summary>Modelo PDF → DOCX em cache fora da pasta de modelos (pelo SHA-256 e a versão do conversor).</summary>
-    private string? ConvertPdfTemplate(string pdf)
+    private string? ConvertPdfTemplate(string pdf, string sha256)
     {
         if (_pdfTemplateConverter is null) return null;
         var cache = Path.Combine(Path.GetTempPath(), "BribeTo", "modelos-pdf");
         Directory.CreateDirectory(cache);
-        var docx = Path.Combine(cache, $"{Sha256(pdf)}.v{_pdfTemplateConverter.Version}.docx");
+        var docx = Path.Combine(cache, $"{sha256}.v{_pdfTemplateConverter.Version}.docx");
         if (File.Exists(docx) || _pdfTemplateConverter.TryConvert(pdf, docx)) return docx;
         _logger.Warning($"O modelo PDF '{Path.GetFileName(pdf)}' não pôde ser convertido; o documento será redigido.", "modelo_pdf");
         return null;
@@ -258,13 +270,14 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
             return [output];
         }
         // Mala-direta: um preenchimento por pessoa, os campos comuns sobrepostos pelos dela.
+        var photos = PhotosByName(unit);
         var files = new List<string>();
         foreach (var person in payload.People)
         {
             var fields = new Dictionary<string, string>(payload.Fields, StringComparer.OrdinalIgnoreCase);
             foreach (var (name, value) in person.Fields ?? new Dictionary<string, string>()) fields[name] = value;
             var output = Path.Combine(context.DeliveryPath, PersonFileName(mailMerge.FileNamePattern, person, unit.Name, files.Count) + Path.GetExtension(template));
-            engine.Fill(template, output, schema, payload with { Fields = fields, Blanks = payload.Blanks.Where(b => !fields.ContainsKey(b)).ToList() }, PhotosByName(unit));
+            engine.Fill(template, output, schema, payload with { Fields = fields, Blanks = payload.Blanks.Where(b => !fields.ContainsKey(b)).ToList() }, photos);
             files.Add(output);
         }
         return files;
@@ -374,7 +387,7 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
 
     // ------------------------------------------------------------------ chamadas à IA
 
-    internal static GenerationRequest Request(ReportContext context, string system, string user,
+    private static GenerationRequest Request(ReportContext context, string system, string user,
         IReadOnlyList<ImageInput>? images = null, string? purpose = null, bool cache = false, bool webSearch = false) =>
         Generation.Request(context.Model, context.Parameters, system, user, images, purpose,
             cache ? $"{purpose}:{context.ScheduleId}" : null, webSearch);

@@ -60,8 +60,8 @@ public sealed record DocumentModel(IReadOnlyList<DocBlock> Blocks)
     /// <summary>Lê o JSON (array de blocos ou objeto com blocks/defaults); null quando não é JSON válido.</summary>
     public static DocumentModel? TryParse(string content)
     {
-        if (!LooksLikeJson(content)) return null;
-        var json = Unfence(content);
+        var json = Unfence(content ?? "");
+        if (!json.StartsWith('{') && !json.StartsWith('[')) return null;
         try
         {
             if (json.StartsWith('['))

@@ -78,7 +78,7 @@ internal static class ActivationForm
 public sealed class DisclaimerWindow : Window
 {
     private const string Text =
-        "O O Estagiário usa inteligência artificial para redigir e preencher documentos a partir dos seus rascunhos e " +
+        "O Estagiário usa inteligência artificial para redigir e preencher documentos a partir dos seus rascunhos e " +
         "modelos. A IA pode errar: revise todo documento antes de usá-lo ou assiná-lo. A responsabilidade técnica e " +
         "legal pelo conteúdo é de quem o emite. Os rascunhos são enviados ao provedor de IA que você configurar, sob " +
         "os termos dele.";

@@ -237,6 +237,11 @@ internal static class AppServices
         services.AddTransient(sp => new SettingsViewModel(
             sp.GetRequiredService<SettingsStore>(),
             sp.GetRequiredService<IPasswordHasher>()));
+        services.AddTransient(sp => new RemoteAccessViewModel(
+            sp.GetRequiredService<SettingsStore>(),
+            sp.GetRequiredService<IRemoteServerStateStore>(),
+            sp.GetRequiredService<RelayClient>(),
+            sp.GetRequiredService<IClock>()));
         services.AddTransient(sp => new ProviderConfigViewModel(
             sp.GetRequiredService<AIProviderConfigStore>(),
             sp.GetRequiredService<ISecretProtector>(),

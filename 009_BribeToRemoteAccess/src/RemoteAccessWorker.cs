@@ -6,9 +6,10 @@ using BribeTo.Remote.Crypto;
 namespace BribeTo.RemoteAccess;
 
 /// <summary>
-/// Um ciclo do acesso remoto do PC: registra a conta no relay (uma vez), mantém um código de
-/// pareamento vivo, atende pareamentos e comandos dos celulares (tudo selado ponta a ponta),
-/// publica as decisões pendentes e respondidas e esquece os aparelhos revogados.
+/// Um ciclo do acesso remoto do PC, só com a chave do usuário (<see cref="EnabledSettingKey"/>)
+/// ligada: registra a conta no relay (uma vez), mantém um código de pareamento vivo, atende
+/// pareamentos e comandos dos celulares (tudo selado ponta a ponta), publica as decisões
+/// pendentes e respondidas e esquece os aparelhos revogados.
 /// </summary>
 public sealed class RemoteAccessWorker
 {
@@ -22,13 +23,13 @@ public sealed class RemoteAccessWorker
     private readonly RemoteCommandExecutor _executor;
     private readonly IConfigPasswordVerifier _password;
     private readonly IRemoteDecisionFeed _decisions;
-    private readonly IKeyValueStore? _settings;
+    private readonly IKeyValueStore _settings;
     /// <summary>Um canal por celular durante a vida do processo (os contadores anti-replay vivem nele).</summary>
     private readonly Dictionary<string, SecureChannel> _channels = new(StringComparer.Ordinal);
 
     public RemoteAccessWorker(RelayClient relay, IRemoteServerStateStore states, IRemoteDeviceKeyStore devices,
         ServerIdentityProvider identity, RemoteCommandExecutor executor, IConfigPasswordVerifier password,
-        IRemoteDecisionFeed decisions, IKeyValueStore? settings = null)
+        IRemoteDecisionFeed decisions, IKeyValueStore settings)
     {
         _relay = relay ?? throw new ArgumentNullException(nameof(relay));
         _states = states ?? throw new ArgumentNullException(nameof(states));
@@ -37,12 +38,13 @@ public sealed class RemoteAccessWorker
         _executor = executor ?? throw new ArgumentNullException(nameof(executor));
         _password = password ?? throw new ArgumentNullException(nameof(password));
         _decisions = decisions ?? throw new ArgumentNullException(nameof(decisions));
-        _settings = settings;
+        _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     }
 
     /// <summary>Uma volta completa; a falha fica em <see cref="RemoteServerState.LastError"/> e é relançada.</summary>
     public async Task CycleAsync(CancellationToken cancellationToken)
     {
+        if (!string.Equals(_settings.Get(EnabledSettingKey), "true", StringComparison.OrdinalIgnoreCase)) return;
         var state = _states.Load();
         try
         {
@@ -91,7 +93,6 @@ public sealed class RemoteAccessWorker
             DesktopPublicKeyBase64 = keys.PublicKeyBase64,
         };
         _states.Save(state);
-        _settings?.Set(EnabledSettingKey, "true");
         return state;
     }
 
@@ -175,13 +176,15 @@ public sealed class RemoteAccessWorker
         foreach (var a in answered) _decisions.MarkAnsweredPublished(a.DecisionId);
     }
 
+    /// <summary>O relay não lista os revogados: celular guardado que não está na lista (ou venceu) é esquecido.</summary>
     private async Task ForgetRevokedAsync(RemoteServerState state, CancellationToken ct)
     {
-        foreach (var device in await _relay.ListDevicesAsync(state.Credentials, ct).ConfigureAwait(false))
+        var listed = (await _relay.ListDevicesAsync(state.Credentials, ct).ConfigureAwait(false))
+            .Where(d => d.Status is not (DeviceStatus.Revoked or DeviceStatus.Expired)).Select(d => d.DeviceId).ToHashSet(StringComparer.Ordinal);
+        foreach (var deviceId in _devices.All().Keys.Where(id => !listed.Contains(id)).ToList())
         {
-            if (device.Status is not (DeviceStatus.Revoked or DeviceStatus.Expired)) continue;
-            if (_devices.GetPhonePublicKey(device.DeviceId) is not null) _devices.Remove(device.DeviceId);
-            if (_channels.Remove(device.DeviceId, out var channel)) channel.Dispose();
+            _devices.Remove(deviceId);
+            if (_channels.Remove(deviceId, out var channel)) channel.Dispose();
         }
     }
 

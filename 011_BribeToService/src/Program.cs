@@ -147,7 +147,8 @@ internal class Program {
         builder.Services.AddSingleton<IRemoteReadModel>(sp => new ScheduleReadModelAdapter(
             sp.GetRequiredService<ScheduleStore>(), sp.GetRequiredService<JobStore>(), sp.GetRequiredService<LogStore>()));
         builder.Services.AddSingleton<IRemoteTrigger>(sp => new ScheduleTriggerAdapter(
-            sp.GetRequiredService<ScheduleStore>(), sp.GetRequiredService<IReportJobRunner>(), sp.GetRequiredService<IReportContextProvider>()));
+            sp.GetRequiredService<ScheduleStore>(), sp.GetRequiredService<IReportJobRunner>(), sp.GetRequiredService<IReportContextProvider>(),
+            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<ScheduleTriggerAdapter>>()));
         builder.Services.AddSingleton<IRemoteDecisionApplier>(sp => new BatchDecisionAnswerApplier(
             sp.GetRequiredService<IBatchDecisionStore>(), sp.GetRequiredService<IClock>()));
         builder.Services.AddSingleton(sp => new RemoteCommandExecutor(

@@ -1,8 +1,9 @@
 // Stand-in for the remote-access relay server, kept in memory: the desktop side (Basic
-// AccountId:Secret) registers, issues pair codes, lists/approves/revokes devices, polls the
-// commands queued for it (each handed over once) and posts sealed results and events; the phone
-// side pairs with a code, reads its pairing status and token, submits sealed commands (Bearer
-// token, device Active) and syncs the results and events addressed to it after a sequence number.
+// AccountId:Secret) registers, issues pair codes, lists its devices (revoked ones left out),
+// approves and revokes them, polls the commands queued for it (each handed over once) and posts
+// sealed results and events; the phone side pairs with a code, reads its pairing status and
+// token, submits sealed commands (Bearer token, device Active) and syncs the results and events
+// addressed to it after a sequence number.
 // The relay only carries the sealed envelopes; it never opens them.
 using System.Security.Cryptography;
 using System.Text;
@@ -92,7 +93,7 @@ internal static class Relay
             lock (gate)
             {
                 if (Desktop(ctx) is not { } account) return Results.Unauthorized();
-                return Json(devices.Where(d => d.Value.AccountId == account)
+                return Json(devices.Where(d => d.Value.AccountId == account && d.Value.Status != DeviceStatus.Revoked)
                     .Select(d => new DeviceDto(d.Key, d.Value.Nickname, d.Value.Name, d.Value.Status, d.Value.LastSeen)).ToList());
             }
         });

@@ -16,23 +16,26 @@ public sealed class RemoteAccessTests
     /// <summary>The desktop side as 011 Program.cs joins it, over the pipeline harness, against the relay stand-in.</summary>
     private sealed class Desktop
     {
-        public Desktop(PipelineHarness h)
+        public Desktop(PipelineHarness h, bool switchedOn = true)
         {
             Relay = StandInHost.Url + "/api/v1/";
-            var settings = new SettingsStore(h.Db.Factory);
+            var settings = SettingsStore = new SettingsStore(h.Db.Factory);
             Settings = new SettingsKeyValueStore(settings);
+            if (switchedOn) Settings.Set(RemoteAccessWorker.EnabledSettingKey, "true");
             States = new KeyValueRemoteServerStateStore(Settings);
             Devices = new KeyValueRemoteDeviceKeyStore(Settings);
             var executor = new RemoteCommandExecutor(new ScheduleReadModelAdapter(h.Schedules, h.Jobs, new LogStore(h.Db.Factory)),
                 new ScheduleTriggerAdapter(h.Schedules, h.Runner, h.Contexts), new BatchDecisionAnswerApplier(h.Decisions, h.Clock));
             var access = new ConfigAccessService(settings, new Pbkdf2PasswordHasher(1000), new UnlockCodeVerifier(PresentationTests.CompiledUnlockKey), h.Clock);
             Password = ConfigAccessService.DefaultPassword(h.Clock.Today);
-            Worker = new RemoteAccessWorker(new RelayClient(new HttpClient { BaseAddress = new Uri(Relay) }), States, Devices,
+            Worker = new RemoteAccessWorker(Client = new RelayClient(new HttpClient { BaseAddress = new Uri(Relay) }), States, Devices,
                 new ServerIdentityProvider(), executor, new ConfigPasswordVerifierAdapter(access),
                 new BatchDecisionFeed(h.Decisions, h.Schedules), Settings);
         }
 
         public string Relay { get; }
+        public RelayClient Client { get; }
+        public SettingsStore SettingsStore { get; }
         public SettingsKeyValueStore Settings { get; }
         public KeyValueRemoteServerStateStore States { get; }
         public KeyValueRemoteDeviceKeyStore Devices { get; }
@@ -65,15 +68,25 @@ public sealed class RemoteAccessTests
     }
 
     [Fact]
-    public async Task Registration_enables_remote_access_and_a_wrong_password_revokes_the_phone()
+    public async Task The_users_switch_starts_registration_shows_the_pair_code_and_a_wrong_password_revokes_the_phone()
     {
         using var h = new PipelineHarness();
-        var desktop = new Desktop(h);
+        var desktop = new Desktop(h, switchedOn: false);
         await desktop.CycleAsync();
+        Assert.Null(desktop.States.Load());
+        var settings = new RemoteAccessViewModel(desktop.SettingsStore, desktop.States, desktop.Client, h.Clock);
+        Assert.StartsWith("Acesso remoto desligado", settings.StatusMessage);
+
+        settings.Enabled = true;
+        await desktop.CycleAsync();
+        settings.RefreshCommand.Execute(null);
         var state = desktop.States.Load()!;
-        Assert.Equal("true", desktop.Settings.Get(RemoteAccessWorker.EnabledSettingKey));
         Assert.Matches("^[0-9]{6}$", state.PairCode!);
         Assert.NotNull(state.LastHeartbeatAt);
+        Assert.Equal(state.PairCode, settings.PairCode);
+        Assert.StartsWith("Ativo. Pareie o aplicativo de celular lendo o QR abaixo", settings.StatusMessage);
+        Assert.Equal(new QrPayload(desktop.Relay, state.Credentials.AccountId, state.PairCode!, state.DesktopPublicKeyBase64),
+            RemoteJson.Deserialize<QrPayload>(System.Text.Encoding.UTF8.GetBytes(settings.QrText!)));
 
         var intruder = new Phone(desktop.Relay);
         Assert.Equal(PairSubmitOutcome.Accepted, await intruder.PairAsync(state, "senha errada"));
@@ -107,6 +120,12 @@ public sealed class RemoteAccessTests
         Assert.True(started.Ok);
         for (var i = 0; i < 400 && !File.Exists(Path.Combine(h.Delivery, "remota.docx")); i++) await Task.Delay(50);
         Assert.True(File.Exists(Path.Combine(h.Delivery, "remota.docx")));
+
+        // Revoked from the dashboard: the relay stops listing it and the desktop forgets its key.
+        await desktop.Client.RevokeDeviceAsync(desktop.States.Load()!.Credentials, phone.DeviceId);
+        Assert.Empty(await desktop.Client.ListDevicesAsync(desktop.States.Load()!.Credentials));
+        await desktop.CycleAsync();
+        Assert.Empty(desktop.Devices.All());
     }
 
     [Fact]

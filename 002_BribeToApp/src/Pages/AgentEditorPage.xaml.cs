@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using BribeTo.Domain;
+using BribeTo.Domain.Entities;
 using BribeTo.Presentation;
 
 namespace BribeTo.App.Pages;
@@ -17,10 +18,14 @@ public sealed partial class AgentEditorPage : Page
         _vm = App.Services.GetRequiredService<SchedulesViewModel>();
         DataContext = _vm;
         PeriodicityBox.ItemsSource = Enum.GetValues<SchedulePeriodicity>();
+        WorkModeBox.ItemsSource = Enum.GetValues<ScheduleWorkMode>();
         if (_vm.Editing is { } schedule)
         {
             PeriodicityBox.SelectedItem = schedule.Periodicity;
+            WorkModeBox.SelectedItem = schedule.WorkMode;
             TimeBox.Time = schedule.TimeOfDay.ToTimeSpan();
+            foreach (var box in DaysPanel.Children.OfType<CheckBox>())
+                box.IsChecked = schedule.DaysOfWeek.Contains(Enum.Parse<DayOfWeek>((string)box.Tag));
         }
         ProviderBox.SelectedItem = _vm.SelectedProvider;
     }
@@ -32,6 +37,21 @@ public sealed partial class AgentEditorPage : Page
     {
         if (_vm.Editing is { } schedule && PeriodicityBox.SelectedItem is SchedulePeriodicity periodicity)
             schedule.Periodicity = periodicity;
+    }
+
+    private void WorkModeBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_vm.Editing is { } schedule && WorkModeBox.SelectedItem is ScheduleWorkMode mode)
+            schedule.WorkMode = mode;
+    }
+
+    /// <summary>Os dias da periodicidade semanal, marcados e desmarcados na própria lista do agente.</summary>
+    private void Day_Click(object sender, RoutedEventArgs e)
+    {
+        if (_vm.Editing is not { } schedule || sender is not CheckBox { Tag: string tag } box) return;
+        var day = Enum.Parse<DayOfWeek>(tag);
+        schedule.DaysOfWeek.Remove(day);
+        if (box.IsChecked == true) schedule.DaysOfWeek.Add(day);
     }
 
     private void TimeBox_TimeChanged(object? sender, TimePickerValueChangedEventArgs e)

@@ -140,11 +140,9 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         if (template is not null && Path.GetExtension(template).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
             progress("Convertendo o modelo PDF", 25);
         var fillable = Fillable(context, entry);
-        if (fillable is not null && _fillEngine?.CanFill(fillable) == true)
-        {
-            var files = await FillAsync(context, unit, fillable, stable, catalog, mailMerge, progress, cancellationToken).ConfigureAwait(false);
+        if (fillable is not null && _fillEngine?.CanFill(fillable) == true
+            && await FillAsync(context, unit, fillable, stable, catalog, mailMerge, progress, cancellationToken).ConfigureAwait(false) is { } files)
             return new ComposedReport(files, null, template);
-        }
 
         var content = await WriteFreeAsync(context, unit, template, stable, progress, cancellationToken).ConfigureAwait(false);
         return new ComposedReport([], content, template);
@@ -230,7 +228,8 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
 
     // ------------------------------------------------------------------ caminho de preenchimento
 
-    private async Task<IReadOnlyList<string>> FillAsync(ReportContext context, ReportUnit unit, string template,
+    /// <summary>Os arquivos preenchidos; null quando o esquema não tem campo, grupo nem vaga (nada a preencher: a unidade é redigida).</summary>
+    private async Task<IReadOnlyList<string>?> FillAsync(ReportContext context, ReportUnit unit, string template,
         string stable, string catalog, BatchPlan? mailMerge, Action<string, int> progress, CancellationToken ct)
     {
         var engine = _fillEngine!;
@@ -238,6 +237,7 @@ Responda em Markdown, um tópico ## por arquivo, com o caminho do arquivo no tí
         var outline = engine.Outline(template);
         progress("Lendo o esquema do modelo", 35);
         var schema = await SchemaAsync(context, template, outline, catalog, ct).ConfigureAwait(false);
+        if (schema.Fields.Count == 0 && schema.Groups.Count == 0 && schema.Slots.Count == 0) return null;
         var schemaJson = JsonSerializer.Serialize(schema, DocumentModel.JsonOptions);
 
         var semanticReview = context.WorkMode == ScheduleWorkMode.DataUpdateWithReview && engine.SupportsAnnotations(template);

@@ -4,12 +4,15 @@
 //   induction    → fields for the outline lines whose text holds a digit (anchor and find copied
 //                  from the outline; the name is the label before ":"), slots for the drawings;
 //   payload      → each field's value from a "name: value" line of the inputs, else a blank; photos
-//                  to slots in order; with the mail-merge layer, people from a "lista:" line;
+//                  to slots in order; with the mail-merge layer, people from a "lista:" line; with
+//                  the annotations layer (semantic review), one annotation per blank field,
+//                  anchored at that field;
 //   review       → "VEREDITO: REPROVADO" while the reviewed text holds the blank marker, else approved;
 //   batch plan   → "porPessoa" with the people of a "lista:" line, else "unico"; ambiguous when the
 //                  inputs say "ambíguo";
 //   free writing → a document model (JSON) made of the data block's lines;
-//   compliance revalidation → "SEM MUDANÇAS" (with no web here, no change can be sourced);
+//   compliance revalidation → each earlier finding whose line says it was revoked or altered
+//                  ("revogad", "alterad") reported as a change, else "SEM MUDANÇAS";
 //   anything else → the question asked and the first lines of the user content.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -45,9 +48,10 @@ internal static partial class Answers
             ? $"VEREDITO: REPROVADO\n- Há campos com o marcador {Blank} sem dado."
             : "VEREDITO: APROVADO";
         if (s.Contains("PLANEJADOR de lote")) return Plan(ask.User);
-        if (s.Contains("Você REVALIDA")) return "SEM MUDANÇAS";
+        if (s.Contains("Você REVALIDA")) return Revalidate(ask.User);
         if (s.Contains("# Indução de template")) return Induce(Section(ask.User, "# ESBOÇO"));
-        if (s.Contains("# Regras-base do preenchimento")) return Payload(ask, s.Contains("# Mala-direta"));
+        if (s.Contains("# Regras-base do preenchimento"))
+            return Payload(ask, s.Contains("# Mala-direta"), s.Contains("# Revisão semântica"));
         if (s.Contains("# Formato da resposta")) return Write(ask);
         var lines = Lines(ask.User).Take(20);
         return $"Resposta a: {FirstLine(s)}\n" + string.Join("\n", lines);
@@ -81,23 +85,34 @@ internal static partial class Answers
         return new JsonObject { ["fields"] = fields, ["groups"] = new JsonArray(), ["slots"] = slots, ["confidence"] = 0.9 }.ToJsonString();
     }
 
-    private static string Payload(Ask ask, bool mailMerge)
+    private static string Payload(Ask ask, bool mailMerge, bool annotations)
     {
         var schema = JsonNode.Parse(Section(ask.User, "# ESQUEMA"))!;
         var data = DataLines(ask.User).ToList();
         var values = Pairs(data);
         var fields = new JsonObject();
         var blanks = new JsonArray();
+        var notes = new JsonArray();
         foreach (var field in schema["fields"]!.AsArray())
         {
             var name = field!["name"]!.ToString();
             if (values.TryGetValue(Key(name), out var value)) fields[name] = value;
-            else blanks.Add(name);
+            else
+            {
+                blanks.Add(name);
+                if (annotations)
+                    notes.Add(new JsonObject
+                    {
+                        ["anchor"] = field["anchor"]!.ToString(), ["kind"] = "change",
+                        ["text"] = $"Sugestão (change): informar {name} — Motivo: o dado não veio nos insumos.", ["original"] = "(ausente)",
+                    });
+            }
         }
         var photos = new JsonObject();
         var images = ask.Images.Where(IsPhoto).ToList();
         foreach (var (slot, image) in schema["slots"]!.AsArray().Zip(images)) photos[slot!["name"]!.ToString()] = image;
         var payload = new JsonObject { ["fields"] = fields, ["collections"] = new JsonObject(), ["photos"] = photos, ["blanks"] = blanks, ["confidence"] = 0.9 };
+        if (annotations) payload["annotations"] = notes;
         if (mailMerge)
         {
             payload["people"] = new JsonArray(People(data).Select(p => (JsonNode)new JsonObject
@@ -106,6 +121,17 @@ internal static partial class Answers
             }).ToArray());
         }
         return payload.ToJsonString();
+    }
+
+    /// <summary>The earlier findings whose line says revoked or altered, as the changes; none: "SEM MUDANÇAS".</summary>
+    private static string Revalidate(string user)
+    {
+        var previous = user.IndexOf("Verificação anterior", StringComparison.Ordinal);
+        var end = user.IndexOf("Desde aquela data", StringComparison.Ordinal);
+        var changed = (previous < 0 || end < previous ? [] : Lines(user[previous..end]).Skip(1))
+            .Where(l => l.Contains("revogad", StringComparison.OrdinalIgnoreCase) || l.Contains("alterad", StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        return changed.Count == 0 ? "SEM MUDANÇAS" : "Mudou desde a última verificação:\n" + string.Join("\n", changed.Select(l => "- " + l.TrimStart('-', ' ')));
     }
 
     private static string Plan(string user)

@@ -1,7 +1,9 @@
 // Stand-in for Syncfusion DocIO, its DOCX-to-PDF renderer and its licensing (a paid library that
 // cannot be had here): just the members BribeTo.Extraction calls. The renderer is plain: it writes
-// each paragraph's text of the DOCX body (table cells row by row) into a real PDF through
-// MigraDocCore, without the document's layout.
+// each paragraph's text of the DOCX header parts, body (table cells row by row) and footer parts
+// into a real PDF through MigraDocCore, without the document's layout. It verifies no licence key
+// (none is made or accepted here), so, as the library does without a valid licence, every PDF it
+// renders carries one line saying the converter ran without a verified licence.
 using DocumentFormat.OpenXml.Packaging;
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.Rendering;
@@ -11,10 +13,8 @@ namespace Syncfusion.Licensing
 {
     public static class SyncfusionLicenseProvider
     {
-        /// <summary>The last key registered; the stand-in only records it.</summary>
-        public static string? RegisteredKey { get; private set; }
-
-        public static void RegisterLicense(string licenseKey) => RegisteredKey = licenseKey;
+        /// <summary>The stand-in cannot verify a key: it keeps none, and every PDF says it is unlicensed.</summary>
+        public static void RegisterLicense(string licenseKey) { }
     }
 }
 
@@ -30,11 +30,16 @@ namespace Syncfusion.DocIO.DLS
         public WordDocument(Stream stream, FormatType type)
         {
             using var doc = WordprocessingDocument.Open(stream, false);
-            var body = doc.MainDocumentPart?.Document?.Body;
+            var main = doc.MainDocumentPart;
+            var body = main?.Document?.Body;
             Paragraphs = body is null ? [] : body.Descendants<W.Paragraph>().Select(p => p.InnerText).ToList();
+            Headers = main is null ? [] : main.HeaderParts.SelectMany(h => h.Header?.Descendants<W.Paragraph>() ?? []).Select(p => p.InnerText).ToList();
+            Footers = main is null ? [] : main.FooterParts.SelectMany(f => f.Footer?.Descendants<W.Paragraph>() ?? []).Select(p => p.InnerText).ToList();
         }
 
         internal IReadOnlyList<string> Paragraphs { get; }
+        internal IReadOnlyList<string> Headers { get; }
+        internal IReadOnlyList<string> Footers { get; }
 
         public void Dispose() { }
     }
@@ -67,7 +72,10 @@ namespace Syncfusion.DocIORenderer
         {
             var pdf = new Document();
             var section = pdf.AddSection();
+            foreach (var text in document.Headers) section.Headers.Primary.AddParagraph(text);
+            section.AddParagraph("Convertido para PDF sem licença verificada do conversor.");
             foreach (var text in document.Paragraphs) section.AddParagraph(text);
+            foreach (var text in document.Footers) section.Footers.Primary.AddParagraph(text);
             return new Syncfusion.Pdf.PdfDocument(pdf);
         }
 

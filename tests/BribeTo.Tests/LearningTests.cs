@@ -70,7 +70,7 @@ public sealed class LearningTests
     }
 
     [Fact]
-    public async Task Stale_findings_are_revalidated_and_kept_when_nothing_changed()
+    public async Task Stale_findings_are_revalidated_kept_when_nothing_changed_and_replaced_by_what_changed()
     {
         using var h = new PipelineHarness();
         var agent = h.Agent();
@@ -85,5 +85,12 @@ public sealed class LearningTests
         Assert.Equal(h.Clock.UtcNow, kept.UpdatedAtUtc);
         Assert.Contains(h.Requests, r => r.Purpose == "conformidade" && r.SystemPrompt.Contains("REVALIDA"));
         Assert.DoesNotContain(h.Logger.Entries, e => e.Action == LogActions.WebSearchUnavailable);
+
+        h.Memory.Upsert(new ContextMemory(key, "- NBR 5674 vigente\n- NR-18 revogada pela portaria nova", "v2", h.Clock.UtcNow.AddDays(-30)));
+        h.Unit("visita-2", "Vistoria");
+        await h.RunAsync(agent);
+        var changed = h.Memory.Get(key)!.Notes;
+        Assert.Contains("NR-18 revogada pela portaria nova", changed);
+        Assert.DoesNotContain("NBR 5674", changed);
     }
 }

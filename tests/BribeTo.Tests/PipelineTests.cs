@@ -2,7 +2,12 @@ using BribeTo.Core.Scheduling;
 using BribeTo.Core.Templates;
 using BribeTo.Domain;
 using BribeTo.Extraction;
+using BribeTo.Domain.Entities;
 using DocumentFormat.OpenXml.Packaging;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace BribeTo.Tests;
 
@@ -47,46 +52,61 @@ public sealed class PipelineTests
         // Catalog and schema are reused by the next run: no second catalog or induction call.
         Assert.True(File.Exists(Path.Combine(h.Templates, TemplatesManifest.CatalogFileName("claude"))));
         Assert.Single(TemplatesManifest.Build(h.Templates).Entries);
+        // In the review work mode the field left blank gets its annotation right after it.
+        agent.WorkMode = ScheduleWorkMode.DataUpdateWithReview;
         h.Unit("casa-verde", "Obra: Casa Verde 3\nData: 11/03/2026");
         await h.RunAsync(agent);
-        Assert.Contains("Casa Verde 3", OfficeFiles.DocxText(Path.Combine(h.Delivery, "casa-verde.docx")));
+        var reviewed = OfficeFiles.DocxText(Path.Combine(h.Delivery, "casa-verde.docx"));
+        Assert.Contains("Casa Verde 3", reviewed);
+        Assert.Contains("Responsável: ____________Sugestão (change): informar responsável", reviewed);
         Assert.Equal(1, h.Calls("catalogo"));
         Assert.Equal(1, h.Calls("inducao"));
     }
 
     [Fact]
-    public async Task Xlsx_and_pptx_templates_are_filled_per_unit_by_name()
+    public async Task Xlsx_and_pptx_templates_are_filled_per_unit_by_name_and_one_with_nothing_to_fill_is_written()
     {
         using var h = new PipelineHarness();
         var agent = h.Agent();
         Directory.CreateDirectory(Path.Combine(h.Templates, "planilha"));
         OfficeFiles.Xlsx(Path.Combine(h.Templates, "planilha", "medicao.xlsx"), ["Medição"], ["Total: 10"]);
         OfficeFiles.Pptx(Path.Combine(h.Templates, "apresentacao.pptx"), ["Capa: Cliente 1"], ["Data: 01/01/2020"]);
+        OfficeFiles.Xlsx(Path.Combine(h.Templates, "pendencias.xlsx"), ["Item", "Situação"]);
         h.Unit("planilha", "Total: 42");
         h.Unit("apresentacao", "Capa: Cliente 77\nData: 12/03/2026");
+        h.Unit("pendencias", "Portão lateral: pintar\nCalha: trocar");
 
         await h.RunAsync(agent);
 
         var extractor = new DocumentTextExtractor();
         Assert.Contains("Total: 42", await extractor.ExtractTextAsync(Path.Combine(h.Delivery, "planilha.xlsx")));
+        var written = await extractor.ExtractTextAsync(Path.Combine(h.Delivery, "pendencias.xlsx"));
+        Assert.Contains("Portão lateral: pintar", written);
+        Assert.Contains("Calha: trocar", written);
         var slides = await extractor.ExtractTextAsync(Path.Combine(h.Delivery, "apresentacao.pptx"));
         Assert.Contains("Capa: Cliente 77", slides);
         Assert.Contains("Data: 12/03/2026", slides);
     }
 
     [Fact]
-    public async Task Pdf_template_is_converted_filled_and_delivered_as_pdf()
+    public async Task Pdf_template_is_converted_filled_and_delivered_as_pdf_with_its_top_line()
     {
         using var h = new PipelineHarness();
         var agent = h.Agent();
-        new PdfReportWriter().Write(Path.Combine(h.Templates, "formulario.pdf"),
-            "{\"blocks\":[{\"runs\":[{\"text\":\"Formulário de Vistoria\"}]},{\"runs\":[{\"text\":\"Data: 01/01/2020\"}]}]}", []);
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("Prefeitura Municipal", 10, new PdfPoint(50, page.PageSize.Height - 20), font);
+        page.AddText("Data: 01/01/2020", 12, new PdfPoint(50, 500), font);
+        File.WriteAllBytes(Path.Combine(h.Templates, "formulario.pdf"), builder.Build());
         h.Unit("vistoria", "Data: 15/03/2026");
 
         await h.RunAsync(agent);
 
         Assert.False(File.Exists(Path.Combine(h.Delivery, "vistoria.docx")));
-        Assert.Contains("15/03/2026", ExtractionTests.PdfWords(Path.Combine(h.Delivery, "vistoria.pdf")));
+        var words = ExtractionTests.PdfWords(Path.Combine(h.Delivery, "vistoria.pdf"));
+        Assert.Contains("15/03/2026", words);
+        Assert.Contains("Prefeitura", words);
     }
 
     [Fact]

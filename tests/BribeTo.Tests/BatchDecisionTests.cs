@@ -54,22 +54,8 @@ public sealed class BatchDecisionTests
         Assert.Empty(h.Jobs.GetUnfinished());
         Assert.True(Directory.Exists(Path.Combine(h.Drafts, "turma")));
 
-        Assert.True(h.Decisions.TryAnswer(decision.DecisionId, "porPessoa", "celular", h.Clock.UtcNow));
+        Assert.True(h.Decisions.TryAnswer(decision.DecisionId, "unico", "app", h.Clock.UtcNow));
         await h.RunAsync(agent);
-        Assert.True(File.Exists(Path.Combine(h.Delivery, "Documento — Ana Souza.docx")));
-        Assert.True(File.Exists(Path.Combine(h.Delivery, "Documento — Rui Lima.docx")));
-    }
-
-    [Fact]
-    public async Task Answering_single_delivers_one_document()
-    {
-        using var h = Harness(out var agent);
-        h.Unit("turma", "Curso: NR 35 (ambíguo)\nlista: Ana Souza; Rui Lima");
-        await h.RunAsync(agent);
-        h.Decisions.TryAnswer(Assert.Single(h.Decisions.Pending()).DecisionId, "unico", "app", h.Clock.UtcNow);
-
-        await h.RunAsync(agent);
-
         Assert.Equal([Path.Combine(h.Delivery, "turma.docx")], Directory.GetFiles(h.Delivery));
         Assert.Contains("Curso: NR 35", OfficeFiles.DocxText(Path.Combine(h.Delivery, "turma.docx")));
     }

@@ -76,19 +76,23 @@ public sealed class BackupCodecTests
     public void Backup_round_trips_refuses_wrong_passphrase_and_rotates()
     {
         using var dir = new TempDir();
-        var doc = new BackupDocument { IncludesSecrets = true, Schedules = { new Schedule { Name = "Laudos" } } };
         var serializer = new JsonBackupSerializer();
-        var plain = Encoding.UTF8.GetBytes(serializer.Serialize(doc));
         var path = dir.Combine("backup.oeb");
 
-        var writer = new EncryptedBackupWriter(maxBackups: 2);
-        for (var i = 0; i < 4; i++) writer.Write(path, plain, "senha forte 123");
+        var writer = new EncryptedBackupWriter(maxBackups: 3);
+        for (var i = 0; i < 4; i++)
+            writer.Write(path, Encoding.UTF8.GetBytes(serializer.Serialize(new BackupDocument { Schedules = { new Schedule { Name = $"Laudos {i}" } } })), "senha forte 123");
 
-        var back = EncryptedBackupCodec.Decrypt(File.ReadAllBytes(path), "senha forte 123");
-        Assert.True(serializer.TryDeserialize(Encoding.UTF8.GetString(back), out var restored, out _));
-        Assert.Equal("Laudos", restored!.Schedules.Single().Name);
+        string NameIn(string file)
+        {
+            var back = EncryptedBackupCodec.Decrypt(File.ReadAllBytes(file), "senha forte 123");
+            Assert.True(serializer.TryDeserialize(Encoding.UTF8.GetString(back), out var restored, out _));
+            return restored!.Schedules.Single().Name;
+        }
+        Assert.Equal("Laudos 3", NameIn(path));
         Assert.Throws<BackupDecryptionException>(() => EncryptedBackupCodec.Decrypt(File.ReadAllBytes(path), "outra senha"));
-        Assert.True(Directory.GetFiles(dir.Path).Length <= 3);
+        Assert.Equal(["backup.oeb", "backup.oeb.1", "backup.oeb.2"], Directory.GetFiles(dir.Path).Select(Path.GetFileName).Order());
+        Assert.Equal("Laudos 1", NameIn(path + ".2"));
     }
 
     [Fact]

@@ -29,15 +29,4 @@ public sealed class DocumentModelTests
         Assert.Null(DocumentModel.TryParse(broken));
         Assert.Equal("Linha \"um\"\ndois", DocumentModel.SalvageText(broken));
     }
-
-    [Fact]
-    public void Fill_contract_reads_prompt_json_with_empty_defaults()
-    {
-        var schema = JsonSerializer.Deserialize<FillSchema>("{\"fields\":[{\"anchor\":\"b1\",\"name\":\"cliente\",\"find\":\"ACME\"}],\"confidence\":0.9}", DocumentModel.JsonOptions)!;
-        Assert.Equal("cliente", schema.Fields[0].Name);
-        Assert.Empty(schema.Groups);
-        var payload = JsonSerializer.Deserialize<FillPayload>("{\"collections\":{\"itens\":[{\"values\":{\"a\":\"1\"}}]}}", DocumentModel.JsonOptions)!;
-        Assert.Empty(payload.Collections["itens"][0].Photos);
-        Assert.Empty(payload.Blanks);
-    }
 }

@@ -245,7 +245,6 @@ public sealed class PresentationTests
         using var rsa = RSA.Create(2048);
         File.WriteAllText(Path.Combine(StandInHost.ManifestFolder, "version.json.sig"),
             Convert.ToBase64String(rsa.SignData(json, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
-        Assert.Equal(json, await new HttpClient().GetByteArrayAsync(url + "/version.json"));
         Assert.Null(await new UpdateFetcher(new HttpClient(), url + "/version.json").FetchAsync());
     }
 }

@@ -48,6 +48,6 @@ public sealed class SecureChannelTests
         var back = RemoteJson.Deserialize<RemoteEvent>(Encoding.UTF8.GetBytes(RemoteJson.Serialize(ev)));
         Assert.Contains("\"DecisionRequested\"", RemoteJson.Serialize(ev));
         Assert.Equal("unico", RemoteDecisions.ParseRequested(back).Options[0].Id);
-        Assert.ThrowsAny<Exception>(() => RemoteJson.Deserialize<RemoteCommand>("null"u8.ToArray()));
+        Assert.Throws<System.Text.Json.JsonException>(() => RemoteJson.Deserialize<RemoteCommand>("null"u8.ToArray()));
     }
 }

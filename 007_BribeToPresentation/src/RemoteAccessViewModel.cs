@@ -45,7 +45,7 @@ public sealed partial class RemoteAccessViewModel : ObservableObject
     [RelayCommand]
     private void Refresh()
     {
-        Enabled = string.Equals(_settings.Get(RemoteAccessWorker.EnabledSettingKey), "true", StringComparison.OrdinalIgnoreCase);
+        Enabled = RemoteAccessWorker.IsEnabled(_settings.Get(RemoteAccessWorker.EnabledSettingKey));
         var state = _states.Load();
         var now = _clock.UtcNow;
         StatusMessage = RemoteAccessStatus.Describe(Enabled, state is not null, state?.LastHeartbeatAt, state?.LastError, now).Message;

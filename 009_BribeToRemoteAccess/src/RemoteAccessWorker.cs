@@ -41,10 +41,13 @@ public sealed class RemoteAccessWorker
         _settings = settings ?? throw new ArgumentNullException(nameof(settings));
     }
 
+    /// <summary>Só o texto "true" (em qualquer caixa) liga o acesso remoto; ausente ou outro valor, desligado.</summary>
+    public static bool IsEnabled(string? settingValue) => string.Equals(settingValue, "true", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>Uma volta completa; a falha fica em <see cref="RemoteServerState.LastError"/> e é relançada.</summary>
     public async Task CycleAsync(CancellationToken cancellationToken)
     {
-        if (!string.Equals(_settings.Get(EnabledSettingKey), "true", StringComparison.OrdinalIgnoreCase)) return;
+        if (!IsEnabled(_settings.Get(EnabledSettingKey))) return;
         var state = _states.Load();
         try
         {

@@ -34,8 +34,8 @@ namespace BribeTo.App.Pages
         protected override async void OnNavigatedTo(NavigationEventArgs e)
         {
             base.OnNavigatedTo(e);
-            _remote.RefreshCommand.Execute(null);
             _remoteTimer.Start();
+            // O modelo acabou de ler o estado; daqui em diante o QR segue as mudanças do texto.
             await DrawQrAsync(_remote.QrText);
         }
 

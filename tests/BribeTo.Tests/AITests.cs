@@ -50,6 +50,36 @@ public sealed class AIProviderTests
     }
 
     [Fact]
+    public async Task Gemini_web_search_sends_the_images_temperature_and_thinking()
+    {
+        string? sent = null;
+        var provider = new BribeTo.AI.Providers.GeminiProvider(new HttpClient(new RecordingHandler(body => sent = body)));
+        var request = new GenerationRequest("gemini-3-pro", "Verifique normas.", "NR-18", Temperature: 0.2,
+            Parameters: new Dictionary<string, string> { ["thinking_level"] = "low" },
+            Images: [new ImageInput("planta.png", "image/png", [1, 2, 3])], WebSearch: true);
+        var result = await provider.GenerateAsync("k", request);
+
+        Assert.Equal("ok", result.Text);
+        Assert.Contains("\"inline_data\"", sent);
+        Assert.Contains("Imagem: planta.png", sent);
+        Assert.Contains("\"temperature\":0.2", sent);
+        Assert.Contains("\"thinkingLevel\":\"low\"", sent);
+        Assert.Contains("google_search", sent);
+    }
+
+    private sealed class RecordingHandler(Action<string> record) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            record(await request.Content!.ReadAsStringAsync(cancellationToken));
+            return new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+            {
+                Content = new StringContent("""{"candidates":[{"content":{"parts":[{"text":"ok"}]},"finishReason":"STOP"}]}"""),
+            };
+        }
+    }
+
+    [Fact]
     public async Task Quota_key_is_classified_and_opens_the_circuit()
     {
         var provider = Registry().Get(AIProviderType.OpenAI);

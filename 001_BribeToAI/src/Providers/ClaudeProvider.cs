@@ -191,7 +191,7 @@ public sealed class ClaudeProvider : HttpAIProviderBase
             ["model"] = request.Model,
             ["max_tokens"] = Math.Min(request.MaxTokens, MaxOutputTokens(request.Model)),
             ["system"] = request.SystemPrompt,
-            ["messages"] = new[] { new { role = "user", content = request.UserContent } },
+            ["messages"] = new[] { new { role = "user", content = BuildUserContent(request) } },
             ["tools"] = new object[]
             {
                 new { type = "web_search_20250305", name = "web_search", max_uses = 5 },

@@ -39,7 +39,7 @@ public sealed class GeminiProvider : HttpAIProviderBase
         // With no selected model, the first Gemini 3 model in the list decides which thinking
         // parameters are exposed. If none is listed, the first model decides, so an empty list
         // yields the 2.5-style thinking_budget.
-        bool gemini3 = IsGemini3(selectedModel ?? PickGemini3(models));
+        bool gemini3 = IsGemini3(string.IsNullOrEmpty(selectedModel) ? PickGemini3(models) : selectedModel);
 
         var exposed = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -92,9 +92,6 @@ public sealed class GeminiProvider : HttpAIProviderBase
         ArgumentException.ThrowIfNullOrEmpty(apiKey);
         ArgumentNullException.ThrowIfNull(request);
 
-        // ── Web • Search: Google Search grounding passa por generateContent, sem streaming ──
-        if (request.WebSearch) return await GenerateWithSearchAsync(apiKey, request, cancellationToken).ConfigureAwait(false);
-
         // The model id is escaped because it forms a path segment. alt=sse makes the stream arrive
         // as server-sent events, which StreamSseAsync consumes.
         var url = $"https://generativelanguage.googleapis.com/v1beta/models/{Uri.EscapeDataString(request.Model)}:streamGenerateContent?alt=sse";
@@ -122,6 +119,9 @@ public sealed class GeminiProvider : HttpAIProviderBase
             generationConfig["thinkingConfig"] = new { thinkingBudget = budget };
         }
 
+        // ── Web • Search: Google Search grounding passa por generateContent, sem streaming ──
+        if (request.WebSearch) return await GenerateWithSearchAsync(apiKey, request, generationConfig, cancellationToken).ConfigureAwait(false);
+
         var body = new
         {
             systemInstruction = new { parts = new[] { new { text = request.SystemPrompt } } },
@@ -148,17 +148,14 @@ public sealed class GeminiProvider : HttpAIProviderBase
     /// Consulta com Google Search habilitado: resposta completa, mais os sites pesquisados como fontes.
     /// </summary>
     private async Task<GenerationResult> GenerateWithSearchAsync(
-        string apiKey, GenerationRequest request, CancellationToken cancellationToken)
+        string apiKey, GenerationRequest request, Dictionary<string, object?> generationConfig, CancellationToken cancellationToken)
     {
         string url = $"https://generativelanguage.googleapis.com/v1beta/models/{Uri.EscapeDataString(request.Model)}:generateContent";
         var body = new
         {
             systemInstruction = new { parts = new[] { new { text = request.SystemPrompt } } },
-            contents = new[] { new { role = "user", parts = new[] { new { text = request.UserContent } } } },
-            generationConfig = new
-            {
-                maxOutputTokens = Math.Min(request.MaxTokens, MaxOutputTokens(request.Model)),
-            },
+            contents = new[] { new { role = "user", parts = BuildUserParts(request) } },
+            generationConfig,
             tools = new object[] { new { google_search = new { } } },
         };
 

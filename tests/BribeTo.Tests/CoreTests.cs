@@ -141,6 +141,7 @@ public sealed class PromptingTests
         Assert.False(BatchPlanPromptBuilder.Parse("{\"modo\":\"unico\"}").PerPerson);
         Assert.True(BatchPlanPromptBuilder.Parse("{\"modo\":\"porPessoa\",\"ambiguo\":true}").Ambiguous);
         Assert.True(BatchPlanPromptBuilder.Parse("não é json").Ambiguous);
+        Assert.True(BatchPlanPromptBuilder.Parse("[\"porPessoa\"]").Ambiguous);
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public static class BatchPlanPromptBuilder
         _ => Rules + "\n\n" + Format,
     };
 
-    /// <summary>Interpreta a resposta do planejador. Resposta vazia ou JSON ilegível → plano ambíguo;
+    /// <summary>Interpreta a resposta do planejador. Resposta vazia, JSON ilegível ou que não é objeto → plano ambíguo;
     /// modo ausente ou diferente de <c>"porPessoa"</c> → documento único (<see cref="BatchPlan.Single"/>).
     /// O sinal <c>"ambiguo"</c> é o que faz o app perguntar ao usuário.</summary>
     public static BatchPlan Parse(string? answer)
@@ -83,9 +83,10 @@ public static class BatchPlanPromptBuilder
 
             return new BatchPlan(true, false, null, padrao, campos, pessoas);
         }
-        catch (System.Text.Json.JsonException)
+        catch (Exception e) when (e is System.Text.Json.JsonException or InvalidOperationException)
         {
-            // A parse failure is reported as ambiguity rather than thrown, so the user is asked
+            // A parse failure, or valid JSON that is not an object (TryGetProperty throws
+            // InvalidOperationException), is reported as ambiguity rather than thrown, so the user is asked
             // instead of the flow aborting.
             return BatchPlan.AmbiguousPlan("não foi possível interpretar o plano do lote");
         }

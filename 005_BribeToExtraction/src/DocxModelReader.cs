@@ -156,7 +156,9 @@ public sealed partial class DocxModelReader : IModelDocumentReader
         var runs = new List<DocRun>();
         // The visible list number or glyph is placed as its own leading run, followed by a space.
         if (!string.IsNullOrEmpty(numberingText)) runs.Add(new DocRun(numberingText + " "));
-        foreach (var run in paragraph.Elements<Run>())
+        // Runs nested in a hyperlink, a tracked insertion or a field count too; runs of a text box
+        // paragraph inside this one do not.
+        foreach (var run in paragraph.Descendants<Run>().Where(r => r.Ancestors<Paragraph>().First() == paragraph))
         {
             var text = string.Concat(run.Elements<Text>().Select(t => t.Text));
             if (text.Length == 0) continue;

@@ -201,8 +201,9 @@ public sealed class DocxTemplateFiller
                     }
                 }
 
-                // 5) Anotações em destaque (amarelo/vermelho) após o bloco onde ocorre o achado.
-                foreach (var (ann, anchorBlock) in annotationTargets)
+                // 5) Anotações em destaque (amarelo/vermelho) após o bloco onde ocorre o achado. Em ordem
+                // inversa: cada uma entra logo após o bloco, e as do mesmo bloco ficam na ordem do payload.
+                foreach (var (ann, anchorBlock) in Enumerable.Reverse(annotationTargets))
                 {
                     InsertAnnotationAfter(anchorBlock, ann);
                 }
@@ -415,6 +416,9 @@ public sealed class DocxTemplateFiller
     private static bool ReplaceMultiline(OpenXmlElement scope, string find, string value)
     {
         var parts = value.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        // The paragraph is found by the sample text before it is replaced, so a first line that is
+        // empty or also appears earlier in the scope still leads to the replaced paragraph.
+        var paragraph = FindParagraphContaining(scope, find);
         // The first line goes in through the normal replacement. If that fails, nothing else is
         // inserted and the caller sees false.
         if (!ReplaceInScope(scope, find, parts[0]))
@@ -424,9 +428,6 @@ public sealed class DocxTemplateFiller
 
         if (parts.Length > 1)
         {
-            // The paragraph is found by the text just written, so a first line that also appears
-            // earlier in the scope can pick the wrong paragraph.
-            var paragraph = FindParagraphContaining(scope, parts[0]);
             OpenXmlElement insertAfter = paragraph ?? scope;
             for (var i = 1; i < parts.Length; i++)
             {
@@ -650,11 +651,12 @@ public sealed class DocxTemplateFiller
                     continue;
                 }
 
-                foreach (var blip in part.RootElement.Descendants<DocumentFormat.OpenXml.Drawing.Blip>())
+                foreach (var attribute in part.RootElement.Descendants().SelectMany(e => e.GetAttributes()))
                 {
-                    // Only blips in the main, header and footer parts count as references. An
-                    // image used only from another part would be treated as an orphan.
-                    var relId = (string?)blip.Embed;
+                    // Any relationship id in the main, header and footer parts counts as a reference
+                    // (a:blip, its SVG extension, VML v:imagedata). An image used only from another
+                    // part would be treated as an orphan.
+                    var relId = attribute.NamespaceUri == "http://schemas.openxmlformats.org/officeDocument/2006/relationships" ? attribute.Value : null;
                     if (!string.IsNullOrEmpty(relId) && part.TryGetPartById(relId, out var related) && related is ImagePart imagePart)
                     {
                         referenced.Add(imagePart);

@@ -135,6 +135,9 @@ public sealed class PdfDocxTemplateConverter : IPdfTemplateConverter
 
     private static TextLine ToLine(List<Word> words, double pageWidth, IReadOnlyList<PdfRectangle> fills)
     {
+        // The line's words were gathered by bottom edge; they are read left to right, so a word
+        // with descenders (a lower bottom) does not move ahead of its left neighbours.
+        words.Sort((a, b) => a.BoundingBox.Left.CompareTo(b.BoundingBox.Left));
         var lettersList = words.SelectMany(w => w.Letters).ToList();
         // With no letters the size falls back to 10 pt.
         var fontSize = lettersList.Count > 0 ? lettersList.Average(l => l.PointSize) : 10d;

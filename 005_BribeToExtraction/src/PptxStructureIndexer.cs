@@ -32,7 +32,7 @@ public static class PptxStructureIndexer
             // Ids with no relationship, or that point at something other than a slide, are
             // skipped, so later slides shift down and indexes stay dense.
             if (relId is not null
-                && presentationPart.GetPartById(relId) is SlidePart part)
+                && presentationPart.TryGetPartById(relId, out var related) && related is SlidePart part)
                 ordered.Add(part);
         }
         return ordered;
@@ -179,13 +179,16 @@ public static class PptxStructureIndexer
             var cells = rows[ri].Elements<TableCell>().ToList();
             for (var ci = 0; ci < cells.Count; ci++)
             {
-                var text = cells[ci].InnerText;
-                if (text.Length > 0)
+                var paragraphs = cells[ci].TextBody?.Elements<Paragraph>().ToList() ?? new List<Paragraph>();
+                for (var pi = 0; pi < paragraphs.Count; pi++)
                 {
-                    // A cell is outlined as a single ".p0" with the whole cell text, though
-                    // ResolveInSlide would also accept other paragraph indexes inside the cell.
+                    var text = paragraphs[pi].InnerText;
+                    // Each non-empty paragraph of the cell is outlined under its own ".pN", the
+                    // index ResolveInSlide resolves inside the cell.
+                    if (text.Length == 0)
+                        continue;
                     sb.Append(anchor).Append(".r").Append(ri).Append(".c").Append(ci)
-                      .Append(".p0 [texto] \"").Append(Truncate(text)).AppendLine("\"");
+                      .Append(".p").Append(pi).Append(" [texto] \"").Append(Truncate(text)).AppendLine("\"");
                 }
             }
         }

@@ -111,7 +111,7 @@ public sealed class PptxTemplateFiller
                     // A collection missing from the payload behaves like an empty one, and the
                     // group's slides are removed.
                     var items = payload.Collections.TryGetValue(group.Collection, out var it) ? it : Array.Empty<FillItem>();
-                    FillSlideGroup(presentation, group, items, imagePathsByName);
+                    FillSlideGroup(presentation, slides, group, items, imagePathsByName);
                 }
 
                 // 2) Grupos em linha de tabela repetem a linha dentro do slide.
@@ -184,11 +184,12 @@ public sealed class PptxTemplateFiller
 
     private void FillSlideGroup(
         PresentationPart pp,
+        IReadOnlyList<SlidePart> slides,
         FillGroup group,
         IReadOnlyList<FillItem> items,
         IReadOnlyDictionary<string, string> imagePathsByName)
     {
-        var slides = PptxStructureIndexer.OrderedSlides(pp);
+        // slides é a ordem do modelo, lida antes de qualquer grupo clonar ou remover slides.
         var (start, _) = PptxStructureIndexer.SplitSlide(group.AnchorStart);
         var (end, _) = PptxStructureIndexer.SplitSlide(group.AnchorEnd);
         if (start < 0 || end < start || end >= slides.Count) return;
@@ -271,6 +272,11 @@ public sealed class PptxTemplateFiller
         // resolve.
         foreach (var pair in source.Parts)
             clone.AddPart(pair.OpenXmlPart, pair.RelationshipId);
+        // Hyperlinks and other external targets keep their ids as well.
+        foreach (var link in source.HyperlinkRelationships)
+            clone.AddHyperlinkRelationship(link.Uri, link.IsExternal, link.Id);
+        foreach (var external in source.ExternalRelationships)
+            clone.AddExternalRelationship(external.RelationshipType, external.Uri, external.Id);
 
         var list = pp.Presentation!.SlideIdList!;
         // The new id is one above the highest existing id. An empty list yields 256, the lowest
@@ -356,14 +362,13 @@ public sealed class PptxTemplateFiller
     private static bool ReplaceMultiline(OpenXmlElement scope, string find, string value)
     {
         var lines = value.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
+        // Parágrafo do trecho substituído é clone-protótipo: cadeia abaixo preserva formatação. Ele é
+        // achado pelo texto de exemplo antes da troca (a 1ª linha pode ser vazia ou repetir outra).
+        var proto = ParagraphsOf(scope).FirstOrDefault(p => p.InnerText.Contains(find, StringComparison.Ordinal));
         // The first line replaces the sample text in place. Later lines become new paragraphs.
         if (!ReplaceInScope(scope, find, lines[0])) return false;
         if (lines.Length > 1)
         {
-            // Parágrafo do trecho substituído é clone-protótipo: cadeia abaixo preserva formatação.
-            var proto = scope is A.Paragraph self && self.InnerText.Contains(lines[0], StringComparison.Ordinal)
-                ? self
-                : scope.Descendants<A.Paragraph>().FirstOrDefault(p => p.InnerText.Contains(lines[0], StringComparison.Ordinal));
             OpenXmlElement after = proto ?? scope;
             // When no paragraph containing the first line can be found, the extra lines are
             // dropped.

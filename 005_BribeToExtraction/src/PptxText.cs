@@ -30,7 +30,7 @@ internal static class PptxText
 
             // Ids without a relationship or pointing at a non-slide part are skipped, so one bad
             // entry never aborts the whole extraction.
-            if (presentationPart.GetPartById(relationshipId) is not SlidePart slidePart)
+            if (!presentationPart.TryGetPartById(relationshipId, out var part) || part is not SlidePart slidePart)
             {
                 continue;
             }

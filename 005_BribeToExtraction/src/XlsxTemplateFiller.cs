@@ -316,9 +316,11 @@ public sealed class XlsxTemplateFiller
         => CellRefRegex.Replace(formula, m =>
         {
             var row = int.Parse(m.Groups[4].Value, CultureInfo.InvariantCulture);
-            // Only rows after the boundary move. Rows inside or above the block keep their
-            // numbers. Any $ signs are kept.
-            return row <= boundaryRow ? m.Value : m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value + (row + delta);
+            // Only rows after the boundary move, and the end of a range on the block's last row
+            // (a total's SUM(B3:B3)), so the range grows or shrinks with the block. Other rows
+            // inside or above the block keep their numbers. Any $ signs are kept.
+            var rangeEnd = row == boundaryRow && m.Index > 0 && formula[m.Index - 1] == ':';
+            return row <= boundaryRow && !rangeEnd ? m.Value : m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value + (row + delta);
         });
 
     private static void ShiftMergedCells(Worksheet worksheet, int boundaryRow, int delta)

@@ -1,7 +1,11 @@
 using BribeTo.Domain.Documents;
 using BribeTo.Extraction;
 using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using UglyToad.PdfPig;
+using A = DocumentFormat.OpenXml.Drawing;
+using P = DocumentFormat.OpenXml.Presentation;
+using S = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace BribeTo.Tests;
 
@@ -50,6 +54,14 @@ public sealed class ExtractionTests
         using var dir = new TempDir();
         var template = dir.Combine("t.docx");
         new DocxReportWriter().Write(template, Model, [OfficeFiles.Png(dir.Combine("foto.png"))]);
+        using (var doc = WordprocessingDocument.Open(template, true))
+        {
+            var header = doc.MainDocumentPart!.AddNewPart<HeaderPart>();
+            var watermark = header.AddImagePart(ImagePartType.Png);
+            using (var png = File.OpenRead(dir.Combine("foto.png"))) watermark.FeedData(png);
+            header.Header = new Header(new Paragraph(new Run(new Picture(
+                new DocumentFormat.OpenXml.Vml.Shape(new DocumentFormat.OpenXml.Vml.ImageData { RelationshipId = header.GetIdOfPart(watermark) })))));
+        }
         var engine = new CompositeTemplateFillEngine();
         Assert.Contains("b3.d0 [imagem", engine.Outline(template));
 
@@ -72,7 +84,8 @@ public sealed class ExtractionTests
                              new FillItem { Values = new Dictionary<string, string> { ["item"] = "Piso", ["estado"] = "Bom" } }],
             },
             Photos = new Dictionary<string, string> { ["vaga-1"] = "nova.png" },
-            Annotations = [new FillAnnotation { Anchor = "b1", Kind = "compliance", Text = "Sugestão (conformidade): incluir CNPJ" }],
+            Annotations = [new FillAnnotation { Anchor = "b1", Kind = "compliance", Text = "Sugestão (conformidade): incluir CNPJ" },
+                           new FillAnnotation { Anchor = "b1", Kind = "compliance", Text = "Sugestão (conformidade): incluir endereço" }],
         };
         var output = dir.Combine("out.docx");
         engine.Fill(template, output, schema, payload, new Dictionary<string, string> { ["nova.png"] = OfficeFiles.Png(dir.Combine("nova.png"), 80, 60) });
@@ -83,9 +96,10 @@ public sealed class ExtractionTests
         Assert.Contains("TetoTrincado", text);
         Assert.Contains("PisoBom", text);
         Assert.DoesNotContain("Parede 1", text);
-        Assert.Contains("incluir CNPJ", text);
-        using var doc = WordprocessingDocument.Open(output, false);
-        Assert.Single(doc.MainDocumentPart!.ImageParts);
+        Assert.True(text.IndexOf("incluir CNPJ") < text.IndexOf("incluir endereço"));
+        using var filled = WordprocessingDocument.Open(output, false);
+        Assert.Single(filled.MainDocumentPart!.ImageParts);
+        Assert.Single(filled.MainDocumentPart!.HeaderParts.Single().ImageParts);
     }
 
     [Fact]
@@ -93,6 +107,8 @@ public sealed class ExtractionTests
     {
         using var dir = new TempDir();
         var template = OfficeFiles.Xlsx(dir.Combine("t.xlsx"), ["Relatório"], ["Item", "Qtd"], ["Parafuso", "10"], ["Total: 10"]);
+        using (var doc = SpreadsheetDocument.Open(template, true))
+            doc.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<S.Row>().Last().Append(new S.Cell { CellReference = "B4", CellFormula = new S.CellFormula("SUM(B3:B3)") });
         var engine = new CompositeTemplateFillEngine();
         Assert.Contains("s0!r3: A3=\"Parafuso\"", engine.Outline(template));
         var schema = new FillSchema
@@ -114,19 +130,33 @@ public sealed class ExtractionTests
         Assert.Contains("s0!r3: A3=\"Porca\" | B3=\"5\"", outline);
         Assert.Contains("s0!r5: A5=\"Prego\" | B5=\"9\"", outline);
         Assert.Contains("s0!r6: A6=\"Total: 21\"", outline);
+        using var filled = SpreadsheetDocument.Open(output, false);
+        Assert.Equal("SUM(B3:B5)", filled.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<S.Cell>().Single(c => c.CellReference == "B6").CellFormula!.Text);
     }
 
     [Fact]
     public void Pptx_field_after_a_slide_group_lands_on_its_own_slide()
     {
         using var dir = new TempDir();
-        var template = OfficeFiles.Pptx(dir.Combine("t.pptx"), ["Capa: Cliente X"], ["Equipamento: Bomba"], ["Fecho: Eng. Fulano"]);
+        var template = OfficeFiles.Pptx(dir.Combine("t.pptx"), ["Capa: Cliente X"], ["Equipamento: Bomba"], ["Sala: 101"], ["Fecho: Eng. Fulano"]);
+        using (var doc = PresentationDocument.Open(template, true))
+        {
+            var parts = PptxStructureIndexer.OrderedSlides(doc.PresentationPart!);
+            var link = parts[1].AddHyperlinkRelationship(new Uri("https://exemplo.com.br"), true);
+            parts[1].Slide!.Descendants<A.Run>().Single().RunProperties = new A.RunProperties(new A.HyperlinkOnClick { Id = link.Id });
+            parts[0].Slide!.CommonSlideData!.ShapeTree!.Append(new P.GraphicFrame(
+                new P.NonVisualGraphicFrameProperties(new P.NonVisualDrawingProperties { Id = 9, Name = "tab" }, new P.NonVisualGraphicFrameDrawingProperties(), new P.ApplicationNonVisualDrawingProperties()),
+                new P.Transform(),
+                new A.Graphic(new A.GraphicData(new A.Table(new A.TableRow(new A.TableCell(new A.TextBody(new A.BodyProperties(), new A.Paragraph(),
+                    new A.Paragraph(new A.Run(new A.Text("Obs: nenhuma")))))))) { Uri = "http://schemas.openxmlformats.org/drawingml/2006/table" })));
+        }
         var engine = new CompositeTemplateFillEngine();
-        Assert.Contains("s2.sh0", engine.Outline(template));
+        Assert.Contains("s0.sh1.r0.c0.p1 [texto] \"Obs: nenhuma\"", engine.Outline(template));
         var schema = new FillSchema
         {
-            Fields = [new FillField { Anchor = "s2.sh0", Name = "responsavel", Find = "Eng. Fulano" }],
-            Groups = [new FillGroup { AnchorStart = "s1", AnchorEnd = "s1", Collection = "equip", Fields = [new FillGroupField { Name = "nome", Find = "Bomba" }] }],
+            Fields = [new FillField { Anchor = "s3.sh0", Name = "responsavel", Find = "Eng. Fulano" }],
+            Groups = [new FillGroup { AnchorStart = "s1", AnchorEnd = "s1", Collection = "equip", Fields = [new FillGroupField { Name = "nome", Find = "Bomba" }] },
+                      new FillGroup { AnchorStart = "s2", AnchorEnd = "s2", Collection = "salas", Fields = [new FillGroupField { Name = "sala", Find = "101" }] }],
         };
         Assert.Empty(engine.Validate(template, schema));
         var output = dir.Combine("out.pptx");
@@ -136,11 +166,15 @@ public sealed class ExtractionTests
             Collections = new Dictionary<string, IReadOnlyList<FillItem>>
             {
                 ["equip"] = [new FillItem { Values = new Dictionary<string, string> { ["nome"] = "Motor" } }, new FillItem { Values = new Dictionary<string, string> { ["nome"] = "Válvula" } }],
+                ["salas"] = [new FillItem { Values = new Dictionary<string, string> { ["sala"] = "202" } }],
             },
         }, new Dictionary<string, string>());
 
         var slides = new DocumentTextExtractor().ExtractTextAsync(output).Result.ReplaceLineEndings("\n").Split('\n');
-        Assert.Equal(["Capa: Cliente X", "Equipamento: Motor", "Equipamento: Válvula", "Fecho: Eng. Beltrano"], slides);
+        Assert.Equal(["Capa: Cliente X", "Obs: nenhuma", "Equipamento: Motor", "Equipamento: Válvula", "Sala: 202", "Fecho: Eng. Beltrano"], slides);
+        using var filled = PresentationDocument.Open(output, false);
+        Assert.All(PptxStructureIndexer.OrderedSlides(filled.PresentationPart!).Skip(1).Take(2), slide => Assert.Contains(slide.HyperlinkRelationships,
+            h => h.Id == slide.Slide!.Descendants<A.HyperlinkOnClick>().Single().Id));
     }
 
     [Fact]
@@ -164,6 +198,9 @@ public sealed class ExtractionTests
         Assert.Contains("Parede 1\tBoa", xlsx.ExtractTextAsync(dir.Combine("m.xlsx")).Result);
         Assert.Contains("Linha dois", xlsx.ExtractTextAsync(dir.Combine("t.xlsx")).Result);
         Assert.Contains(new DocxModelReader().Read(dir.Combine("m.docx"))!.Blocks, b => b.Type == "table");
+        using (var doc = WordprocessingDocument.Open(dir.Combine("m.docx"), true))
+            doc.MainDocumentPart!.Document!.Body!.Append(new Paragraph(new Hyperlink(new Run(new Text("Ver anexo"))) { Anchor = "anexo" }));
+        Assert.Contains(new DocxModelReader().Read(dir.Combine("m.docx"))!.Blocks, b => b.Runs?.Any(r => r.Text == "Ver anexo") == true);
     }
 
     [Fact]
@@ -177,6 +214,14 @@ public sealed class ExtractionTests
         Assert.Contains("Cliente: ACME LTDA", text);
         Assert.Contains("Data: 01/01/2020", text);
         Assert.False(converter.TryConvert(dir.Combine("nada.pdf"), dir.Combine("nada.docx")));
+        var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+        var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+        page.AddText("Equipe:", 12, new UglyToad.PdfPig.Core.PdfPoint(50, 500), font);
+        page.AddText("Ana Rosa", 12, new UglyToad.PdfPig.Core.PdfPoint(100, 501), font);
+        File.WriteAllBytes(dir.Combine("equipe.pdf"), builder.Build());
+        Assert.True(converter.TryConvert(dir.Combine("equipe.pdf"), dir.Combine("equipe.docx")));
+        Assert.Contains("Equipe: Ana Rosa", OfficeFiles.DocxText(dir.Combine("equipe.docx")));
         Assert.False(File.Exists(dir.Combine("nada.docx")));
 
         new SyncfusionDocxToPdfConverter(licensed: true).Convert(dir.Combine("form.docx"), dir.Combine("back.pdf"));

@@ -56,9 +56,9 @@ public static class RemoteAccessStatus
         // A null heartbeat is never live.
         var serviceActive = heartbeat is { } hb && (now - hb) <= HeartbeatStaleAfter && hb <= now.AddSeconds(5);
 
-        // Checked before the heartbeat, so complete state reports Active even while the heartbeat
-        // is stale.
-        if (hasState)
+        // Complete state reports Active only while the heartbeat is live; with a stale heartbeat the
+        // service is down and the next check says so.
+        if (hasState && serviceActive)
         {
             return new(RemoteAccessSeverity.Active,
                 "Ativo. Pareie o aplicativo de celular lendo o QR abaixo. " +

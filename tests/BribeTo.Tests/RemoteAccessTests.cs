@@ -87,6 +87,9 @@ public sealed class RemoteAccessTests
         Assert.StartsWith("Ativo. Pareie o aplicativo de celular lendo o QR abaixo", settings.StatusMessage);
         Assert.Equal(new QrPayload(desktop.Relay, state.Credentials.AccountId, state.PairCode!, state.DesktopPublicKeyBase64),
             RemoteJson.Deserialize<QrPayload>(System.Text.Encoding.UTF8.GetBytes(settings.QrText!)));
+        h.Clock.UtcNow += TimeSpan.FromMinutes(1);
+        settings.RefreshCommand.Execute(null);
+        Assert.StartsWith("O serviço de segundo plano", settings.StatusMessage);
 
         var intruder = new Phone(desktop.Relay);
         Assert.Equal(PairSubmitOutcome.Accepted, await intruder.PairAsync(state, "senha errada"));

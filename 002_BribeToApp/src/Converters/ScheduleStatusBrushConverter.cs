@@ -21,7 +21,7 @@ public sealed class ScheduleStatusBrushConverter : IValueConverter
         var (resource, fallback) = value is Schedule schedule
             ? AgentStatusView.StateOf(schedule) switch
             {
-                AgentAutomation.Falha => ("SystemFillColorAttentionBrush", Colors.SteelBlue),
+                AgentAutomation.Falha => ("SystemFillColorCriticalBrush", Colors.Red),
                 AgentAutomation.Manual => ("TextFillColorSecondaryBrush", Colors.Gray),
                 _ => ("SystemFillColorSuccessBrush", Colors.Green),
             }

@@ -30,12 +30,16 @@ public sealed class ToastAlertPresenter
 
     /// <summary>
     /// The handler is attached before Register so an activation arriving during registration is not
-    /// lost. On any failure Available stays false and callers should skip Show.
+    /// lost. On any failure Available stays false and callers should skip Show. A second call after
+    /// success changes nothing.
     /// </summary>
     public bool TryRegister()
     {
+        if (_registered) return true;
         try
         {
+            // Detached first, so a retry after a failed registration never attaches it twice.
+            AppNotificationManager.Default.NotificationInvoked -= OnInvoked;
             AppNotificationManager.Default.NotificationInvoked += OnInvoked;
             AppNotificationManager.Default.Register();
             _registered = true;

@@ -155,6 +155,14 @@ public sealed partial class DashboardPage : Page
         }
         catch (Exception)
         {
+            // O relay não revogou: o celular continua pareado, e o usuário precisa saber disso.
+            await new ContentDialog
+            {
+                Title = "Revogar dispositivo",
+                Content = $"Não foi possível revogar \"{row.Nickname}\": o relay não respondeu ou recusou o pedido. O aparelho continua pareado; tente de novo.",
+                CloseButtonText = "OK",
+                XamlRoot = XamlRoot
+            }.ShowAsync();
         }
     }
 

@@ -47,22 +47,31 @@ public sealed class SqliteConnectionFactory
     public SqliteConnection CreateOpen()
     {
         var connection = new SqliteConnection(_connectionString);
-        connection.Open();
-
-        // CreateOpen runs on every call, so each connection must set the key again before its
-        // first read.
-        if (_keyHex is not null)
+        try
         {
-            // Deve ser a primeira operação da conexão quando o banco é cifrado.
-            Execute(connection, $"PRAGMA key = \"x'{_keyHex}'\";");
-        }
+            connection.Open();
 
-        Execute(connection, "PRAGMA journal_mode=WAL;");
-        Execute(connection, "PRAGMA synchronous=NORMAL;");
-        Execute(connection, "PRAGMA foreign_keys=ON;");
-        // A writer waits up to 5000 ms for a lock before failing with SQLITE_BUSY. This matters
-        // because the stores open many short-lived connections at once.
-        Execute(connection, "PRAGMA busy_timeout=5000;");
+            // CreateOpen runs on every call, so each connection must set the key again before its
+            // first read.
+            if (_keyHex is not null)
+            {
+                // Deve ser a primeira operação da conexão quando o banco é cifrado.
+                Execute(connection, $"PRAGMA key = \"x'{_keyHex}'\";");
+            }
+
+            Execute(connection, "PRAGMA journal_mode=WAL;");
+            Execute(connection, "PRAGMA synchronous=NORMAL;");
+            Execute(connection, "PRAGMA foreign_keys=ON;");
+            // A writer waits up to 5000 ms for a lock before failing with SQLITE_BUSY. This matters
+            // because the stores open many short-lived connections at once.
+            Execute(connection, "PRAGMA busy_timeout=5000;");
+        }
+        catch
+        {
+            // A pragma that fails (wrong key, not a database) must not leak the open connection.
+            connection.Dispose();
+            throw;
+        }
 
         return connection;
     }

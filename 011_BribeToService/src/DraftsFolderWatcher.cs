@@ -106,9 +106,10 @@ internal sealed class DraftsFolderWatcher : BackgroundService
 
     private void StartWatcherNoLock(string scheduleId, string folder)
     {
+        FileSystemWatcher? watcher = null;
         try
         {
-            var watcher = new FileSystemWatcher(folder)
+            watcher = new FileSystemWatcher(folder)
             {
                 IncludeSubdirectories = true,
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName
@@ -124,7 +125,9 @@ internal sealed class DraftsFolderWatcher : BackgroundService
         }
         catch (Exception)
         {
-            // Pasta sumiu ou sem permissão entre o Exists e o monitoramento: tenta no próximo ciclo.
+            // Pasta sumiu ou sem permissão entre o Exists e o monitoramento: tenta no próximo ciclo,
+            // sem deixar aberto o watcher já criado.
+            watcher?.Dispose();
         }
     }
 
@@ -142,8 +145,9 @@ internal sealed class DraftsFolderWatcher : BackgroundService
             if (!_timers.TryGetValue(scheduleId, out var timer))
             {
                 // One timer per schedule, reused across bursts; its callback starts the run
-                // without awaiting it.
-                timer = new Timer(_ => _ = RunAsync(scheduleId));
+                // without awaiting it, and a failure before the run's own handling is logged.
+                timer = new Timer(_ => RunAsync(scheduleId).ContinueWith(t => _logger.LogWarning(t.Exception,
+                    "Falha ao processar pela pasta de Rascunho do agendamento '{Id}'.", scheduleId), TaskContinuationOptions.OnlyOnFaulted));
                 _timers[scheduleId] = timer;
             }
             // Cada mudança reseta o debounce: uma rajada gera UM ciclo, depois do silêncio.

@@ -418,7 +418,7 @@ public sealed class DocxTemplateFiller
         var parts = value.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
         // The paragraph is found by the sample text before it is replaced, so a first line that is
         // empty or also appears earlier in the scope still leads to the replaced paragraph.
-        var paragraph = FindParagraphContaining(scope, find);
+        var paragraph = parts.Length > 1 ? FindParagraphContaining(scope, find) : null;
         // The first line goes in through the normal replacement. If that fails, nothing else is
         // inserted and the caller sees false.
         if (!ReplaceInScope(scope, find, parts[0]))

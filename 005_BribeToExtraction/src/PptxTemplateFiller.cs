@@ -364,13 +364,13 @@ public sealed class PptxTemplateFiller
         var lines = value.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n');
         // Parágrafo do trecho substituído é clone-protótipo: cadeia abaixo preserva formatação. Ele é
         // achado pelo texto de exemplo antes da troca (a 1ª linha pode ser vazia ou repetir outra).
-        var proto = ParagraphsOf(scope).FirstOrDefault(p => p.InnerText.Contains(find, StringComparison.Ordinal));
+        var proto = lines.Length > 1 ? ParagraphsOf(scope).FirstOrDefault(p => p.InnerText.Contains(find, StringComparison.Ordinal)) : null;
         // The first line replaces the sample text in place. Later lines become new paragraphs.
         if (!ReplaceInScope(scope, find, lines[0])) return false;
         if (lines.Length > 1)
         {
             OpenXmlElement after = proto ?? scope;
-            // When no paragraph containing the first line can be found, the extra lines are
+            // When no paragraph containing the sample text can be found, the extra lines are
             // dropped.
             for (var i = 1; i < lines.Length && proto is not null; i++)
             {

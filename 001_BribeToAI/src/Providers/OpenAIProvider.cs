@@ -183,11 +183,11 @@ public sealed class OpenAIProvider : HttpAIProviderBase
 
         // Modelos de raciocínio (GPT-5, o-series) rejeitam temperature e top_p.
         // Com reasoning_effort informado, ele vai no lugar de temperature.
-        var re = Param(request, "reasoning_effort");
+        var effort = Param(request, "reasoning_effort");
         // reasoning_effort and temperature are mutually exclusive here: when the effort is
         // present, temperature is dropped even if set.
-        if (re is not null)
-            body["reasoning_effort"] = re;
+        if (effort is not null)
+            body["reasoning_effort"] = effort;
         else if (request.Temperature is { } t)
             body["temperature"] = t;
 

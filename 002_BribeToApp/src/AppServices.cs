@@ -93,7 +93,7 @@ internal static class AppServices
             sp.GetRequiredService<SettingsStore>(),
             sp.GetRequiredService<IAppLogger>()));
 
-        // Segredos compilados (DM-029): nunca lidos do ambiente de runtime.
+        // Segredos compilados: nunca lidos do ambiente de runtime.
         services.AddSingleton(_ => new UnlockCodeVerifier(UnlockPublicKey));
         services.AddSingleton<IMachineComponentsProvider>(_ => new WindowsMachineComponentsProvider());
         services.AddSingleton<IActivationStorage>(_ => new FileActivationStorage());
@@ -118,7 +118,7 @@ internal static class AppServices
             sp.GetRequiredService<IClock>(),
             logger: sp.GetRequiredService<IAppLogger>()));
 
-        // Leitura local das fontes (US-005).
+        // Leitura local das fontes.
         services.AddSingleton<IDocumentTextExtractor, DocumentTextExtractor>();
         services.AddSingleton<IModelDocumentReader, DocxModelReader>();
         services.AddSingleton(sp => new TemplateLearningService(
@@ -132,7 +132,7 @@ internal static class AppServices
         services.AddSingleton(sp => new DocumentReviewService(
             sp.GetRequiredService<IContextMemoryStore>(),
             sp.GetRequiredService<IClock>()));
-        // Etapa 2: segunda verificação de conformidade pós-preenchimento (item 9).
+        // Segunda verificação de conformidade pós-preenchimento.
         services.AddSingleton(sp => new ComplianceVerificationService(
             sp.GetRequiredService<IContextMemoryStore>(),
             sp.GetRequiredService<IClock>(),
@@ -159,7 +159,7 @@ internal static class AppServices
         services.AddSingleton<IReportWriter>(_ => new DocxReportWriter());
         services.AddSingleton(_ => new PdfReportWriter());
         services.AddSingleton(_ => new XlsxReportWriter());
-        // Registro Syncfusion antes do conversor (ADR-014). Chave vem das configurações.
+        // Registro Syncfusion antes do conversor. Chave vem das configurações.
         services.AddSingleton<IDocxToPdfConverter>(sp =>
             new SyncfusionDocxToPdfConverter(
                 SyncfusionLicense.Register(
@@ -202,7 +202,7 @@ internal static class AppServices
             sp.GetRequiredService<IDocumentTextExtractor>(),
             sp.GetRequiredService<IBatchDecisionPrompter>()));
 
-        // Adaptadores da aplicação para o canal "Acesso remoto" (US-009).
+        // Adaptadores da aplicação para o canal "Acesso remoto".
         services.AddSingleton<IKeyValueStore>(sp => new SettingsKeyValueStore(sp.GetRequiredService<SettingsStore>()));
         services.AddSingleton<IRemoteServerStateStore>(sp => new KeyValueRemoteServerStateStore(
             sp.GetRequiredService<IKeyValueStore>()));
@@ -264,7 +264,7 @@ internal static class AppServices
     /// </summary>
     private static SqliteConnectionFactory CreateFactory()
     {
-        // Mutex cross-process (DM-037): processos que compartilham o banco não criam a chave ao mesmo tempo.
+        // Mutex cross-process: processos que compartilham o banco não criam a chave ao mesmo tempo.
         using var initLock = SharedAppData.AcquireInitLock();
         // The database key is kept encrypted with DPAPI in a file store. GetOrCreateKey reads it
         // if it exists or makes a new one, and this must happen while the lock is held so two

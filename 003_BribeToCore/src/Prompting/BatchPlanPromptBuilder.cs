@@ -3,7 +3,7 @@ using BribeTo.Domain;
 namespace BribeTo.Core.Prompting;
 
 /// <summary>
-/// Constrói o prompt do <b>planejador de documento único vs. lote</b> (v0.18.0, Fatia 5.1) e
+/// Constrói o prompt do <b>planejador de documento único vs. lote</b> e
 /// <b>interpreta</b> a resposta dele num <see cref="BatchPlan"/>. Montado em .NET puro.
 /// </summary>
 public static class BatchPlanPromptBuilder

@@ -3,7 +3,7 @@ using BribeTo.Domain;
 namespace BribeTo.Core.Prompting;
 
 /// <summary>
-/// Constrói os prompts da <b>verificação de conformidade</b> sob demanda (v0.13.0) — pesquisa a vigência
+/// Constrói os prompts da <b>verificação de conformidade</b> sob demanda — pesquisa a vigência
 /// e atualizações de normas/leis/jurisprudência contra fontes <b>oficiais</b>. Montado em .NET puro.
 /// </summary>
 public static class ComplianceVerificationPromptBuilder

@@ -3,7 +3,7 @@ using BribeTo.Domain;
 namespace BribeTo.Core.Prompting;
 
 /// <summary>
-/// Constrói os prompts das <b>notas de contexto vivo</b> da rotina (v0.17.0, Opção C da Fatia 3.3) —
+/// Constrói os prompts das <b>notas de contexto vivo</b> da rotina —
 /// os fatos estáveis que o app extrai de um documento confirmado e injeta nas próximas execuções.
 /// Montado em .NET puro.
 /// </summary>

@@ -3,7 +3,7 @@ using BribeTo.Domain;
 namespace BribeTo.Core.Prompting;
 
 /// <summary>
-/// Prompts DEDICADOS do CAMINHO MODELO (document assembly — <c>docs/plano_modelo.md</c>):
+/// Prompts DEDICADOS do CAMINHO MODELO (document assembly):
 /// um prompt para INDUZIR o esquema de preenchimento a partir do esboço estrutural do modelo
 /// e outro para PREENCHER (devolver payload JSON) a partir do esquema.
 ///
@@ -14,8 +14,7 @@ namespace BribeTo.Core.Prompting;
 /// o que entra por cima depende do modo (<c>semanticReview</c>, <c>mailMerge</c>): na revisão
 /// semântica a profissão + persona manda (ela é o crivo de adequação); nos demais modos a
 /// persona é a CAPA por cima das regras-base, que sempre prevalecem.
-/// Seguem os protocolos do <c>docs/estudo_claude.md</c> + <c>docs/estudo_geminiapi.md</c>:
-/// tags XML para Claude, estilo marcado (markdown) para Gemini, e TODO contexto covariante entre
+/// Tags XML para Claude, estilo marcado (markdown) para Gemini, e TODO contexto covariante entre
 /// as framadas de reparo (esboço, esquema, payload) fica no BLOCO ESTÁVEL.
 /// </summary>
 public static class FillPromptBuilder
@@ -213,7 +212,7 @@ profissão, conformidade normativa/legal obrigatória para ESTE tipo de document
     // Camada da MALA-DIRETA: 1 documento por pessoa da lista. O payload traz `people` — uma entrada por
     // pessoa, com os campos DELA + um nome de arquivo; os campos COMUNS a todos (curso/datas/instrutor/…)
     // saem uma vez em `fields` do nível raiz (o motor combina cada pessoa com os comuns). O motor gera 1
-    // documento por pessoa. (docs/plano_mala_direta.md)
+    // documento por pessoa.
     private const string PayloadMailMergeLayer = @"# Mala-direta (1 documento por pessoa)
 Os INSUMOS trazem uma LISTA de pessoas (ex.: lista de presença) e o pedido é gerar UM documento para
 CADA pessoa. Devolva no MESMO JSON o campo ""people"": uma entrada por pessoa da lista. Em cada entrada:

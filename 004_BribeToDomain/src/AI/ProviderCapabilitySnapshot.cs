@@ -3,10 +3,10 @@ using System.Collections.Generic;
 namespace BribeTo.Domain.AI;
 
 /// <summary>
-/// Capacidades de um provedor de IA. Fatia única — o Contano NÃO consome
+/// Capacidades de um provedor de IA. O Contano NÃO consome
 /// isto hoje (ProviderSetupRecord.capability_json é persistido cru pelo a2e e
 /// o Contano não parseia); é um contrato para o dia em que o Contano precisar
-/// de overlay de parâmetros/modelos conhecidos (escopo 2.1+ no PAGA).
+/// de overlay de parâmetros/modelos conhecidos.
 /// </summary>
 public sealed record ProviderCapabilitySnapshot(
     AIProviderType Type,

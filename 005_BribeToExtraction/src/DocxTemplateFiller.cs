@@ -9,7 +9,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using A = DocumentFormat.OpenXml.Drawing;
 
-/// <summary>Fase 2 — preenche um DOCX modelo: por campo (âncora→texto de exemplo), por grupo (unidade estrutural →1ª instância + N clones), por vaga (troca de imagem por desenho). Sem dado: &quot;____________&quot;.</summary>
+/// <summary>Preenche um DOCX modelo: por campo (âncora→texto de exemplo), por grupo (unidade estrutural →1ª instância + N clones), por vaga (troca de imagem por desenho). Sem dado: &quot;____________&quot;.</summary>
 public sealed class DocxTemplateFiller
 {
     /// <summary>Traço do modelo-branco quando não há dado.</summary>
@@ -363,7 +363,7 @@ public sealed class DocxTemplateFiller
             var clones = new List<OpenXmlElement>(firstInstance.Count);
             foreach (var source in firstInstance)
             {
-                var clone = (OpenXmlElement)source.CloneNode(true);
+                var clone = source.CloneNode(true);
                 insertAfter.InsertAfterSelf(clone);
                 insertAfter = clone;
                 clones.Add(clone);

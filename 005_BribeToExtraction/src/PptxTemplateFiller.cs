@@ -13,10 +13,8 @@ namespace BribeTo.Extraction;
 /// </summary>
 public sealed class PptxTemplateFiller
 {
-    /// <summary>Marcador de lacuna em-branco — contrato 13-E, ADR-7 (fallback 26.4).</summary>
+    /// <summary>Marcador de lacuna em-branco.</summary>
     public const string BlankMarker = "____________";
-
-    private const long EmuPerPixel = 9_525L;
 
     /// <summary>
     /// Confere que o schema bate com o modelo: todas as âncoras devem resolver e o texto de
@@ -150,7 +148,7 @@ public sealed class PptxTemplateFiller
                     else picture.Remove();
                 }
 
-                // 5) Pendentes → nota em caixa de texto no último slide (ADR-7: destacar para revisão).
+                // 5) Pendentes → nota em caixa de texto no último slide (destacar para revisão).
                 if (pendentes.Count > 0) AppendPendingNote(presentation, pendentes);
 
                 // The presentation part is saved for the slide list changes, and each slide is
@@ -502,7 +500,7 @@ public sealed class PptxTemplateFiller
         blipFill.InsertAfter(rectangle, blip);
     }
 
-    /// <summary>ADR-7 — nota de pendentes injetada em caixa de texto no slide final.</summary>
+    /// <summary>Nota de pendentes injetada em caixa de texto no slide final.</summary>
     private static void AppendPendingNote(PresentationPart pp, IReadOnlyList<string> pendentes)
     {
         var slides = PptxStructureIndexer.OrderedSlides(pp);
@@ -542,7 +540,7 @@ public sealed class PptxTemplateFiller
     /// No range check is done here. Callers use it only after the anchor has resolved.
     /// </summary>
     private static SlidePart SlideOf(IReadOnlyList<SlidePart> slides, string anchor) =>
-        slides[PptxStructureIndexer.SplitSlide(anchor).Item1];
+        slides[PptxStructureIndexer.SplitSlide(anchor).SlideIndex];
 
     private static string? SlideRangeText(IReadOnlyList<SlidePart> slides, FillGroup group)
     {

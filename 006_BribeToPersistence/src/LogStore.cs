@@ -6,7 +6,7 @@ using BribeTo.Domain.Logging;
 namespace BribeTo.Persistence;
 
 /// <summary>
-/// CRUD for the <c>logs</c> table behind <c>/logs</c> (Story 6.2, supports AC2–AC6).
+/// CRUD for the <c>logs</c> table behind <c>/logs</c>.
 /// </summary>
 public sealed class LogStore
 {
@@ -83,7 +83,7 @@ public sealed class LogStore
             command.Parameters.AddWithValue("$level", level.ToString());
         }
 
-        // Story 7.5 AC8 — day bounds are inclusive across *local* midnights: the range runs from
+        // Day bounds are inclusive across *local* midnights: the range runs from
         // 00:00 local of the first day up to the last instant of the last day local,
         // i.e. the UTC instants that produce the user’s calendar dates once the date strip converts
         // local→UTC→local. Using UTC midnights here would silently hide late-evening rows of the bound day.
@@ -130,7 +130,7 @@ public sealed class LogStore
         return results;
     }
 
-    /// <summary>UTC instant (ISO-8601, same format as <see cref="Insert"/> writes) of a *local*-calendar day at the given local time-of-day (Story 7.5 AC8).</summary>
+    /// <summary>UTC instant (ISO-8601, same format as <see cref="Insert"/> writes) of a *local*-calendar day at the given local time-of-day.</summary>
     private static string LocalDayToUtcIso(DateOnly day, TimeOnly time)
     {
         // The day is marked Local so that ToUniversalTime applies the machine's offset for that
@@ -150,7 +150,7 @@ public sealed class LogStore
         return command.ExecuteScalar() is long id ? id : 0L;
     }
 
-    /// <summary>Error-level rows with an id above <paramref name="afterId"/>, ascending (Story 6.5 CA6).</summary>
+    /// <summary>Error-level rows with an id above <paramref name="afterId"/>, ascending.</summary>
     public IReadOnlyList<LogEntry> ErrorsSince(long afterId)
     {
         using var connection = _factory.CreateOpen();
@@ -171,7 +171,7 @@ public sealed class LogStore
     }
 
     /// <summary>Rows that warrant the taskbar badge: <c>Error</c> level OR <c>action == busca_web_indisponivel</c>
-    /// (Story 8.2 — web-search gap on a successful chat turn is a "HUD has something to tell you", not a
+    /// (a web-search gap on a successful chat turn is a "HUD has something to tell you", not a
     /// literal error log), ascending.</summary>
     public IReadOnlyList<LogEntry> AlertableSince(long afterId)
     {

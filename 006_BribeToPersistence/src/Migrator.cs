@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace BribeTo.Persistence;
 
-/// <summary>Aplica migrações versionadas (G16). Reexecutar o app nunca apaga o banco.</summary>
+/// <summary>Aplica migrações versionadas. Reexecutar o app nunca apaga o banco.</summary>
 public sealed class Migrator
 {
     /// <summary>Migrações em ordem crescente de versão. Adicionar, nunca editar as já aplicadas.</summary>

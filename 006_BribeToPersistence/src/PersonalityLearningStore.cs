@@ -6,7 +6,7 @@ using BribeTo.Domain.Entities;
 namespace BribeTo.Persistence;
 
 /// <summary>
-/// Cache de personas (docs 03/05): 1 persona por (profissão, fornecedor) — vale para todos os agentes
+/// Cache de personas: 1 persona por (profissão, fornecedor) — vale para todos os agentes
 /// que trabalham na mesma profissão naquele fornecedor. O modelo é indiferente (troca de versão de
 /// modelo conversa com o mesmo HD). <see cref="IPersonalityLearningStore"/>.
 /// </summary>

@@ -3,7 +3,7 @@ using BribeTo.Domain.Entities;
 
 namespace BribeTo.Persistence;
 
-/// <summary>Persistência de agendamentos: cada entidade serializada em JSON (depende de Domain). §12.3</summary>
+/// <summary>Persistência de agendamentos: cada entidade serializada em JSON (depende de Domain).</summary>
 public sealed class ScheduleStore
 {
     private readonly SqliteConnectionFactory _factory;

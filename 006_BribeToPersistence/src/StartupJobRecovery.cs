@@ -5,7 +5,7 @@ namespace BribeTo.Persistence;
 
 /// <summary>
 /// Recupera jobs que ficaram presos em estado ativo após reinício do serviço (crash/queda sem desligamento
-/// limpo) ou de violação de uso não tratada (§17.6, docs 10). Sem isso, o painel mostraria "Em execução"
+/// limpo) ou de violação de uso não tratada. Sem isso, o painel mostraria "Em execução"
 /// para sempre um trabalho que morreu junto com o processo.
 /// </summary>
 public sealed class StartupJobRecovery

@@ -4,7 +4,7 @@ using BribeTo.Domain.Logging;
 namespace BribeTo.Presentation;
 
 /// <summary>
-/// Uma linha já formatada da tabela de logs da tela de Logs (ADR-016):
+/// Uma linha já formatada da tabela de logs da tela de Logs:
 /// vinda de <see cref="LogEntry"/>, mas pronta pra exibir — data formatada, níveis em português,
 /// metadados costurados em legendas legíveis.
 ///

@@ -7,7 +7,7 @@ using BribeTo.Persistence;
 namespace BribeTo.Presentation;
 
 /// <summary>
-/// ViewModel da aba Registros (Story 1.5): consulta o log estruturado em disco e expõe
+/// ViewModel da aba Registros: consulta o log estruturado em disco e expõe
 /// filtro (data/tipo/texto) + lista cronológica decrescente.
 /// </summary>
 public sealed partial class RegistrosViewModel : ObservableObject

@@ -23,7 +23,7 @@ public sealed record RemoteAccessStatusView(RemoteAccessSeverity Severity, strin
 /// Diagnóstico do acesso remoto pra tela de ativação, extraído por testabilidade (ferramenta rule
 /// do projeto: toda regra de mapeamento estado→mensagem tem teste unitário, sem WebView2/Relay).
 ///
-/// A confusão real que isso resolve (report v0.17.4): com o relay fora do ar, <c>State/config.json</c>
+/// A confusão real que isso resolve: com o relay fora do ar, <c>State/config.json</c>
 /// nunca chega a ser criado, e a tela mostrava o mesmo "aguardando o aplicativo..." do acesso legítimo
 /// em construção — o usuário não tinha como saber que a falta de QR significava "seu PC não conseguiu
 /// falar com o relay", nem qual o próximo passo.

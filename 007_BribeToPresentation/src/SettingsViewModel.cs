@@ -5,7 +5,7 @@ using BribeTo.Security.Passwords;
 
 namespace BribeTo.Presentation;
 
-/// <summary>Changes the master password and stores the Syncfusion license key (epic 007 story 03).</summary>
+/// <summary>Changes the master password and stores the Syncfusion license key.</summary>
 public sealed partial class SettingsViewModel : ObservableObject
 {
     public const string PasswordHashKey = "settings_password_hash";

@@ -7,7 +7,7 @@ using BribeTo.Persistence;
 namespace BribeTo.Presentation;
 
 /// <summary>
-/// Token statistics dashboard (epic 009 story 03): headline totals, average per
+/// Token statistics dashboard: headline totals, average per
 /// agent/job, and the per-provider breakdown — all from the deterministic
 /// <see cref="StatisticsService"/> (no AI; the recommendations lines are out of MVP scope).
 /// Refreshable on demand.

@@ -4,23 +4,21 @@ namespace BribeTo.Presentation.Updates;
 
 /// <summary>
 /// Verifies the detached RSA-SHA256 (PKCS#1 v1.5) signature of an update manifest with the
-/// <b>embedded public key only</b> (<c>docs/24 §7</c> / <c>T010</c>): a tampered or feed-swapped
+/// <b>embedded public key only</b>: a tampered or feed-swapped
 /// manifest fails exactly like a wrong signature, and no secret key ever ships in the binary.
 /// </summary>
-/// <remarks>Pure crypto (<see cref="RSA"/> only) — reusable by a future Host-side updater step
-/// (epic 008 closed without one; see <c>docs/24 §8</c>), no coupling to <c>ManifestSource</c>.</remarks>
+/// <remarks>Pure crypto (<see cref="RSA"/> only) — reusable by a future Host-side updater step,
+/// no coupling to <c>ManifestSource</c>.</remarks>
 public static class ManifestVerifier
 {
     /// <summary>
     /// Embedded RSA public key (Base64 of the DER <c>SubjectPublicKeyInfo</c>) the update
     /// manifest's detached RSA-SHA256 (PKCS#1 v1.5) signature is checked against. Generated
-    /// locally per <c>scripts/gen-license-keys.ps1</c>'s pattern (also used for Story-006's
-    /// license-code verification key) — <b>a REAL key, not a placeholder, and trust depends
+    /// locally — <b>a REAL key, not a placeholder, and trust depends
     /// on it actually existing</b>: there is no remote/config-driven key-rotation path, so a
     /// manifest signed by any other key (or an attacker key) never verifies. The matching
     /// private key stays in the developer's local user store (<c>%APPDATA%\BribeTo\UpdateBroker</c>)
-    /// and must never be committed or shipped. Remote key rotation is out of MVP scope
-    /// (<c>docs/24 §11</c> "Complexidades reais honestas").
+    /// and must never be committed or shipped. Remote key rotation is out of scope.
     /// </summary>
     public const string EmbeddedPublicKeyBase64 =
         "MIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA52mW8nZZmZdcT7SV+UBBAkInNO8OC4zZkzGTU6Ll"

@@ -1,7 +1,7 @@
 namespace BribeTo.Presentation.Updates;
 
 /// <summary>
-/// The outcome of an update check for ONE manifest (docs/24 §4 / T007). Unlike the
+/// The outcome of an update check for ONE manifest. Unlike the
 /// install path (whose failure is a <see cref="Result"/> carrying a reason string), the
 /// <b>no-update</b> path is not a failure — there's a dedicated <see cref="NoUpdate"/> value
 /// instead of a <c>null</c> that would obscure the meaningful outcomes.

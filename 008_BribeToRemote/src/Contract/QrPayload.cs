@@ -1,7 +1,7 @@
 namespace BribeTo.Remote.Contract;
 
 /// <summary>
-/// Conteúdo do QR de pareamento (ADR-007 D2): relayUrl, accountId, pairCode efémero e a
+/// Conteúdo do QR de pareamento: relayUrl, accountId, pairCode efémero e a
 /// chave pública do desktop. Nunca contém segredos de transporte.
 /// </summary>
 public sealed record QrPayload(string RelayUrl, string AccountId, string PairCode, string DesktopPublicKeyBase64, int Version = 1);

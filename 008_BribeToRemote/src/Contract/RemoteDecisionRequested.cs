@@ -1,7 +1,7 @@
 namespace BribeTo.Remote.Contract;
 
 /// <summary>
-/// Payload do evento canónico DecisionRequested (D10 da spec .NET — ADR-007 D3).
+/// Payload do evento canónico DecisionRequested.
 /// </summary>
 public sealed record RemoteDecisionRequested(
     string DecisionId,

@@ -3,7 +3,7 @@ using System.Text;
 namespace BribeTo.Remote.Contract;
 
 /// <summary>
-/// Construtores canónicos para o ciclo de vida de decisão remota (D10, ADR-007 D3).
+/// Construtores canónicos para o ciclo de vida de decisão remota.
 /// </summary>
 public static class RemoteDecisions
 {

@@ -9,9 +9,9 @@ public sealed class SecureChannelException : Exception
 }
 
 /// <summary>
-/// Canal E2EE (ADR-007 D2): ECDH P-256 + HKDF-SHA256 + AES-256-GCM com contador monotônico
+/// Canal E2EE: ECDH P-256 + HKDF-SHA256 + AES-256-GCM com contador monotônico
 /// por remetente (anti-replay) e papel no AAD (anti-reflexão). O relay trafega apenas os
-/// envelopes opacos — nunca possui a chave (ADR-007 D3).
+/// envelopes opacos — nunca possui a chave.
 /// Envelope: "OERM"(4) | RoleByte(1) | Counter u64 BE(8) | nonce(12) | tag(16) | ciphertext(len).
 /// </summary>
 public sealed class SecureChannel : IDisposable

@@ -9,7 +9,7 @@ using BribeTo.Security.Abstractions;
 namespace BribeTo.Service;
 
 /// <summary>
-/// Roda a CONSOLIDAÇÃO em segundo plano (v0.18.0), sem ninguém na janela: a cada
+/// Roda a CONSOLIDAÇÃO em segundo plano, sem ninguém na janela: a cada
 /// ciclo do loop, para cada agendamento ativo que tem <b>aprendizado do
 /// agente ligado</b>, consolida a persona daquela especialidade e
 /// lhe aplica a memória de contexto acumulada dos relatórios. Usa a porta
@@ -82,7 +82,7 @@ internal sealed class AgentMaintenanceRunner
                 try
                 {
                     // A especialidade vai SEPARADA; o ConsolidateIfDueAsync
-                    // monta o pedido com a DECLARAÇÃO NEUTRA (v0.18.1).
+                    // monta o pedido com a DECLARAÇÃO NEUTRA.
                     if (await _personality.ConsolidateIfDueAsync(
                         provider, config.SelectedModel, specialty, apiKey,
                         force: true, intervalDays: schedule.AgentLearningIntervalDays,
@@ -95,7 +95,7 @@ internal sealed class AgentMaintenanceRunner
                             "Persona consolidada: {Specialty} / {Type}.", specialty, type);
 
                         // Promove a memória de contexto aprendida nas gerações ao
-                        // CORPO da persona (v0.18.3), reunindo as notas de todos os
+                        // CORPO da persona, reunindo as notas de todos os
                         // agendamentos desta especialidade com este provedor.
                         var notes = _schedules.GetAll()
                             .Where(s => Specialty(s) == specialty && s.Providers.Contains(type))

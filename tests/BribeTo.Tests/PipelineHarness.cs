@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace BribeTo.Tests;
 
 /// <summary>
-/// The report pipeline joined as 011 Program.cs joins it, on a temporary database and folders, with
+/// The report pipeline joined as the service's Program.cs joins it, on a temporary database and folders, with
 /// the AI stand-in answering; the only change is a short retry delay.
 /// </summary>
 internal sealed class PipelineHarness : IDisposable

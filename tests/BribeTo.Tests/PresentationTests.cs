@@ -18,7 +18,7 @@ namespace BribeTo.Tests;
 
 public sealed class PresentationTests
 {
-    /// <summary>The unlock key compiled into the program (011 Program.cs).</summary>
+    /// <summary>The unlock key compiled into the program (the service's Program.cs).</summary>
     internal const string CompiledUnlockKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEIczH64k/TFG1LqfzdDde+tq4U7nGUtAELk3Zu3fRUgdJtfAe/wy/l1KcUCXXJcBDyJU7+1hW6BR5eJ3S2BX/SA==";
 
     private static (SchedulesViewModel Vm, ScheduleStore Schedules) Schedules(TestDb db) =>

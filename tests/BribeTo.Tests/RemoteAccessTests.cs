@@ -13,7 +13,7 @@ namespace BribeTo.Tests;
 
 public sealed class RemoteAccessTests
 {
-    /// <summary>The desktop side as 011 Program.cs joins it, over the pipeline harness, against the relay stand-in.</summary>
+    /// <summary>The desktop side as the service's Program.cs joins it, over the pipeline harness, against the relay stand-in.</summary>
     private sealed class Desktop
     {
         public Desktop(PipelineHarness h, bool switchedOn = true)

@@ -78,7 +78,7 @@ public sealed class PdfDocxTemplateConverter : IPdfTemplateConverter
 
             var section = new SectionProperties(new DocumentFormat.OpenXml.Wordprocessing.PageSize
             {
-                Width = (UInt32Value)(uint)(first.Width * 20), Height = (UInt32Value)(uint)(first.Height * 20),
+                Width = (uint)(first.Width * 20), Height = (uint)(first.Height * 20),
             });
             if (headerLines.Count > 0)
                 section.PrependChild(new HeaderReference { Type = HeaderFooterValues.Default, Id = BuildHeaderPart(main, headerLines) });

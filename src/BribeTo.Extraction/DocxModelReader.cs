@@ -162,15 +162,15 @@ public sealed partial class DocxModelReader : IModelDocumentReader
         {
             var text = string.Concat(run.Elements<Text>().Select(t => t.Text));
             if (text.Length == 0) continue;
-            var run2 = run.RunProperties;
-            var font = run2?.RunFonts?.Ascii?.Value;
-            var size = HalfPointToPt(run2?.FontSize?.Val?.Value);
-            var color = NormalizeColor(run2?.Color?.Val?.Value);
+            var runProperties = run.RunProperties;
+            var font = runProperties?.RunFonts?.Ascii?.Value;
+            var size = HalfPointToPt(runProperties?.FontSize?.Val?.Value);
+            var color = NormalizeColor(runProperties?.Color?.Val?.Value);
             runs.Add(new DocRun(
                 Text: text,
-                Bold: IsOn(run2?.Bold),
-                Italic: IsOn(run2?.Italic),
-                Underline: run2?.Underline is { } u
+                Bold: IsOn(runProperties?.Bold),
+                Italic: IsOn(runProperties?.Italic),
+                Underline: runProperties?.Underline is { } u
                     && (u.Val?.Value is not { } uv || uv != UnderlineValues.None),
                 Color: color,
                 Font: string.Equals(font, defaults.Font, StringComparison.OrdinalIgnoreCase) ? null : font,

@@ -141,7 +141,7 @@ public sealed class XlsxTemplateFiller
 
                 var blanks = new HashSet<string>(payload.Blanks, StringComparer.OrdinalIgnoreCase);
                 var pendentes = new List<string>();
-                var anchorRow0 = 0;
+                var noteSheet = 0;
                 foreach (var (f, cell) in schema.Fields.Zip(fieldCells))
                 {
                     var value = payload.Fields.TryGetValue(f.Name, out var v) ? v : null;
@@ -162,10 +162,10 @@ public sealed class XlsxTemplateFiller
                     // This records the sheet index, not the row, of the last field whose anchor
                     // parses. The pending note goes on that sheet, or on sheet 0 when there are no
                     // fields.
-                    anchorRow0 = match.Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : anchorRow0;
+                    noteSheet = match.Success ? int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : noteSheet;
                 }
 
-                if (pendentes.Count > 0 && sheets.Length > 0) AppendPendingNote(sheets[anchorRow0], pendentes);
+                if (pendentes.Count > 0 && sheets.Length > 0) AppendPendingNote(sheets[noteSheet], pendentes);
                 var workbook = doc.WorkbookPart!.Workbook;
                 // Cached formula results were removed while rows shifted. This flag makes the
                 // spreadsheet application recompute them on open.
@@ -259,12 +259,12 @@ public sealed class XlsxTemplateFiller
                 anchorRow = clone;
 
                 foreach (var field in g.Fields)
-                    if (fieldSlot.TryGetValue(field.Name, out var slot2) && slot2.Offset == slot)
+                    if (fieldSlot.TryGetValue(field.Name, out var place) && place.Offset == slot)
                     {
                         var value = items[item].Values.TryGetValue(field.Name, out var v) ? v : null;
                         // Missing or blank item values get the same placeholder as blank single
                         // fields.
-                        SetCellValueSmart(CellAt(clone, slot2.Column, rowIndex), string.IsNullOrWhiteSpace(value) ? "____________" : value);
+                        SetCellValueSmart(CellAt(clone, place.Column, rowIndex), string.IsNullOrWhiteSpace(value) ? "____________" : value);
                     }
             }
     }

@@ -15,7 +15,6 @@ public sealed record StatisticsSnapshot(
 public sealed class StatisticsService
 {
     private readonly SqliteConnectionFactory _factory;
-    private const string SavedAction = "economia_cache";
 
     public StatisticsService(SqliteConnectionFactory factory)
     {
